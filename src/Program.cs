@@ -1,0 +1,79 @@
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using WForms = System.Windows.Forms;
+using WPF = System.Windows;
+using WThreading = System.Windows.Threading;
+
+namespace Encore;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        // Uninstall is handled before the single-instance mutex, so it still works while another
+        // copy is running.
+        if (args.Contains("--uninstall", StringComparer.OrdinalIgnoreCase))
+        {
+            Installer.Uninstall();
+            return;
+        }
+
+        // A build started from a bin folder, or with --portable, counts as running in place and is
+        // never offered the installer.
+        var running = args.Contains("--portable", StringComparer.OrdinalIgnoreCase)
+                   || (Environment.ProcessPath ?? "").Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        if (!running && Installer.OfferInstall())
+            return;
+
+        // Only the first process gets ownership of the named mutex. The using keeps it held until
+        // Main returns, which means for the whole life of the app.
+        using var single = new Mutex(true, "Encore.SingleInstance.v1", out bool first);
+        using var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "Encore.ShowPlayer.v1");
+        if (!first)
+        {
+            // Already running: ask it to show itself, then exit.
+            signal.Set();
+            return;
+        }
+
+        Log.Write("start");
+        WForms.Application.EnableVisualStyles();
+
+        // OnExplicitShutdown stops the app from quitting when the last window closes. Hiding the
+        // player or closing the hub leaves the tray running, and only Quit ends the process.
+        var app = new WPF.Application
+        {
+            ShutdownMode = WPF.ShutdownMode.OnExplicitShutdown,
+        };
+        app.DispatcherUnhandledException += (_, e) =>
+        {
+            Log.Write("unhandled", e.Exception);
+            // Marking the exception handled keeps one failing handler from ending the whole tray
+            // app. The error is only logged.
+            e.Handled = true;
+        };
+
+        var controller = new AppController(app);
+        controller.Start();
+
+        // Listen for a second launch to bring the player back.
+        var listener = new Thread(() =>
+        {
+            // The loop never ends, so the thread is a background thread and does not keep the
+            // process alive after Shutdown.
+            while (true)
+            {
+                signal.WaitOne();
+                // The wait runs on a worker thread, so showing the player is sent to the UI
+                // dispatcher.
+                app.Dispatcher.BeginInvoke(controller.ShowPlayer);
+            }
+        })
+        { IsBackground = true };
+        listener.Start();
+
+        app.Run();
+    }
+}
