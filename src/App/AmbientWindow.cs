@@ -589,7 +589,7 @@ public sealed class AmbientWindow : Window
     {
         var button = new Button
         {
-            Content = new Path { Data = icon, Fill = Brushes.White, Stretch = Stretch.Uniform, Width = size * 0.62, Height = size * 0.62 },
+            Content = new System.Windows.Shapes.Path { Data = icon, Fill = Brushes.White, Stretch = Stretch.Uniform, Width = size * 0.62, Height = size * 0.62 },
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Cursor = Cursors.Hand,
@@ -925,7 +925,7 @@ public sealed class AmbientWindow : Window
             _inspector.Children.Add(Label(element == Element.Controls || element == Element.Shortcuts ? "Button size"
                 : element == Element.Progress ? "Thickness" : "Size"));
 
-            _inspector.Children.Add(Slide(range.min, range.max, item.Size, v => item.Size = v));
+            _inspector.Children.Add(Slide(range.Min, range.Max, item.Size, v => item.Size = v));
 
             if (ViewLayout.HasWidth(element))
             {

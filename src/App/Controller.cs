@@ -106,6 +106,25 @@ public sealed class AppController(WPF.Application app)
 
     public LicenceService? Licence { get; private set; }
 
+    /// <summary>
+    /// While the trial is over with no licence, the player, pills, widgets, Music View and hotkeys
+    /// stay off and the hub opens on its licence page. Locked until the service exists.
+    /// </summary>
+    public bool Locked => Licence?.State.Locked ?? true;
+    private bool _locked;
+
+    /// <summary>Turns those parts off when the licence locks, and on again when it unlocks.</summary>
+    private void Relock()
+    {
+        if (Locked == _locked) return;
+        _locked = Locked;
+        Widgets?.Sync();
+        RebuildPills();
+        ApplyHotkeys();
+        if (_locked) { _window?.Hide(); _ambient?.Close(); OpenHub(); }
+        else if (Settings.PlayerVisible) _window?.Show();
+    }
+
     // ------------------------------------------------------------------ Hub, Ambient
 
     private HubWindow? _hub;
@@ -120,7 +139,7 @@ public sealed class AppController(WPF.Application app)
             _hub.Closed += (_, _) => _hub = null;
         }
         // This overload only selects the page. The plain Show below puts the window on screen.
-        _hub.Show(page);
+        _hub.Show(Locked ? "licence" : page);
         _hub.Show();
         if (_hub.WindowState == WPF.WindowState.Minimized)
             _hub.WindowState = WPF.WindowState.Normal;
@@ -130,6 +149,7 @@ public sealed class AppController(WPF.Application app)
     /// <summary>Opens the full screen view.</summary>
     public void OpenAmbient(bool edit)
     {
+        if (Locked) return;
         try
         {
             // Only one full-screen view is kept open. The old one is closed before the new one is
@@ -202,6 +222,7 @@ public sealed class AppController(WPF.Application app)
             // Old registrations are cleared first, so applying twice does not leave duplicate or
             // stale keys.
             _hotkeys.Clear();
+            if (Locked) return clashes;
             foreach (var (action, combo) in Settings.General.Hotkeys)
             {
                 if (string.IsNullOrWhiteSpace(combo)) continue;
@@ -388,6 +409,8 @@ public sealed class AppController(WPF.Application app)
         Model.Source = Settings.MusicSource;
         Licence = new LicenceService(this);
         Licence.Start();
+        _locked = Locked;
+        Licence.Changed += Relock;
 
         Widgets = new WidgetHost(this);
         Widgets.Sync();
@@ -420,7 +443,9 @@ public sealed class AppController(WPF.Application app)
         // If a screen is unplugged, any pills on it move to a screen that exists.
         Microsoft.Win32.SystemEvents.DisplaySettingsChanged += (_, _) => _app.Dispatcher.BeginInvoke(RebuildPills);
 
-        if (Settings.PlayerVisible)
+        if (_locked)
+            OpenHub();
+        else if (Settings.PlayerVisible)
             _window.Show();
 
         if (!Settings.TipShown)
@@ -447,7 +472,7 @@ public sealed class AppController(WPF.Application app)
             }
         }
         _pills.Clear();
-        if (!Settings.Pill.Enabled) return;
+        if (!Settings.Pill.Enabled || Locked) return;
         foreach (var screen in Screens.Named(Settings.Pill.Monitor))
         {
             try
@@ -557,6 +582,8 @@ public sealed class AppController(WPF.Application app)
     public void ShowPlayer()
     {
         if (_window == null) return;
+        // Locked, a second start or a menu choice shows the licence page instead.
+        if (Locked) { OpenHub(); return; }
         Settings.PlayerVisible = true;
         Settings.Save();
         _window.Show();

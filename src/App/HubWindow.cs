@@ -498,7 +498,7 @@ public sealed class HubWindow : Window
             _app.RememberLook();
             // Widget stores are applied only when the preset carries widgets; a look-only preset
             // leaves them alone.
-            preset.Apply(S, envelope: true, room: true, stores: preset.Widgets != null);
+            preset.Apply(S, look: true, type: true, widgets: preset.Widgets != null);
             // Theme gets the updated settings before it announces, and they are saved at once
             // rather than soon.
             Theme.Settings = S; _app.Settings.Save(); Theme.Announce();
@@ -656,7 +656,7 @@ public sealed class HubWindow : Window
                     if (text.Length == 0) return;   // a modifier on its own, say nothing
                     // A combination that Hotkeys.Parse rejects is not stored, and the previous
                     // shortcut stays.
-                    if (!Hotkeys.Parse(text, out _, out _))
+                    if (!Hotkeys.Parse(text, out var _, out var _))
                     {
                         _hotkeyMessage = "A shortcut needs Ctrl, Alt or the Windows key.";
                         Build();
@@ -768,7 +768,7 @@ public sealed class HubWindow : Window
 
         if (_licenceMessage.Length > 0) page.Children.Add(Ui.Note(_licenceMessage));
         page.Children.Add(Ui.Note("To check a licence Encore sends the key, a scrambled identifier of this PC and the PC's " +
-            "name to license.vendor.example. Nothing else."));
+            "name to licence.shop.example. Nothing else."));
     }
 
     private void GeneralPage(StackPanel page)
@@ -821,7 +821,7 @@ public sealed class HubWindow : Window
             Ui.Row("Website and help", "vendor.example",
                 Ui.Button("Open", () => AppController.OpenLink("https://vendor.example")))));
         page.Children.Add(Ui.Note("Encore talks to the internet for four things only: lyrics (LRCLIB), weather if you " +
-            "add that widget (Open-Meteo), your licence (license.vendor.example) and updates (vendor.example). " +
+            "add that widget (Open-Meteo), your licence (licence.shop.example) and updates (vendor.example). " +
             "It has no account, no analytics and no advertising."));
         page.Children.Add(Buttons(Ui.Button("Quit Encore", _app.Quit)));
     }

@@ -13,7 +13,7 @@ public sealed class LicenseClient
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
 
     public LicenseClient(string? server = null)
-        => _server = (server ?? "https://license.player.example").TrimEnd('/');
+        => _server = (server ?? LicenseConfig.Server).TrimEnd('/');
 
     private async Task<LicenseReply> Post(string path, Dictionary<string, object?> body)
     {

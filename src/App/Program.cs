@@ -31,6 +31,13 @@ internal static class Program
         // Main returns, which means for the whole life of the app.
         using var single = new Mutex(true, "Encore.SingleInstance.v1", out bool first);
         using var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "Encore.ShowPlayer.v1");
+        // An update starts this copy while the old one is still quitting, so it waits for the old
+        // one to let go. A copy that ends without releasing leaves the mutex abandoned, and owned.
+        if (!first && args.Contains("--updated", StringComparer.OrdinalIgnoreCase))
+        {
+            try { first = single.WaitOne(TimeSpan.FromSeconds(30)); }
+            catch (AbandonedMutexException) { first = true; }
+        }
         if (!first)
         {
             // Already running: ask it to show itself, then exit.

@@ -75,7 +75,7 @@ public static class Ui
         };
     }
 
-    public static Grid Row(string title, string detail, UIElement? control)
+    public static Grid Row(string title, string? detail = "", UIElement? control = null)
     {
         var grid = new Grid { Margin = new Thickness(12, 9, 12, 9) };
         // The star column takes the spare width so the title wraps, while the auto column keeps

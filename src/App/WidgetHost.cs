@@ -62,9 +62,9 @@ public sealed class WidgetHost
     /// </summary>
     public void Sync()
     {
-        // Hiding widgets turns the wanted list into an empty one, so every window closes while the
-        // stored widgets stay.
-        var wanted = _app.Settings.General.WidgetsVisible ? _app.Settings.Widgets : [];
+        // Hiding widgets, or a locked licence, turns the wanted list into an empty one, so every
+        // window closes while the stored widgets stay.
+        var wanted = _app.Settings.General.WidgetsVisible && !_app.Locked ? _app.Settings.Widgets : [];
         foreach (var removedId in _windows.Keys.Where(id => wanted.All(w => w.Id != id)).ToList())
         {
             _windows[removedId].Close();
@@ -74,10 +74,13 @@ public sealed class WidgetHost
         foreach (var state in wanted)
         {
             // An existing window is left as it is; changes to a widget come through Rebuild, not
-            // here.
-            if (_windows.ContainsKey(state.Id))
+            // here. A preset or undo puts copies in the list, so a window holding the old object
+            // is replaced by one that follows the new.
+            if (_windows.TryGetValue(state.Id, out var open))
             {
-                continue;
+                if (open.State == state) continue;
+                open.Close();
+                _windows.Remove(state.Id);
             }
             try
             {
@@ -152,10 +155,12 @@ public sealed class WidgetHost
     public void Remove(string id)
     {
         _app.Settings.Widgets.RemoveAll(w => w.Id == id);
-        // The widget's note data goes along with it, so a later widget never inherits it.
-        _app.Data.Notes.Remove(id);
         _app.SaveSoon();
         Sync();
+        // The widget's note data goes along with it, so a later widget never inherits it. It goes
+        // after Sync, whose closing of the window writes the note back.
+        _app.Data.Notes.Remove(id);
+        _app.Data.Save();
     }
 
     public void Rebuild(string id)
