@@ -227,7 +227,7 @@ public sealed class PlayerWindow : Window
             face = dock;
         }
         if (Settings.Layout != PlayerLayout.CoverOnly) face.Margin = new Thickness(14, 12, 14, 12);
-        _slot.Child = Theme.Panel(face, 18, false, true);
+        _slot.Child = Theme.Panel(face, 18, false, false);
     }
 
     private static TextBlock T(string text, double size, bool soft = false, bool bold = false)
