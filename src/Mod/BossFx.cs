@@ -65,9 +65,9 @@ namespace Encore
             }
             if (own > 0) { challenge = false; }   // своё здоровье — всегда тренировка
             // tableDef is never null here. With a ladder phase def is set, and without one own
-            // health > 0 needs tableDef. Rules None and Vanilla change the live boss by polling.
+            // health > 0 needs tableDef. Rules Trobbio and Vanilla change the live boss by polling.
             // All other rules swap the GoP tables right away.
-            if (tableDef.Rule == PhaseRule.None || tableDef.Rule == PhaseRule.Vanilla)
+            if (tableDef.Rule == PhaseRule.Trobbio || tableDef.Rule == PhaseRule.Vanilla)
             {
                 LeaveScene(sceneName);
                 if (!inLadder && own <= 0) { return; }

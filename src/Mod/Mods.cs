@@ -78,7 +78,7 @@ namespace Encore
         {
             // Each patch class is tried separately, so a missing target drops only that class. All
             // classes of one mod share a Harmony id.
-            try { Harmony.CreateAndPatchAll(patches, "elratra.encore." + title); }
+            try { new Harmony("elratra.encore." + title).CreateClassProcessor(patches).Patch(); }
             catch (Exception ex) { Plugin.Log.LogError(title + ": перехват " + patches.Name + " не встал: " + ex.Message); }
         }
 

@@ -161,7 +161,7 @@ namespace Encore
             Load.Lap("пресеты");
 
             // The Guid doubles as the Harmony id for these patches.
-            Harmony.CreateAndPatchAll(typeof(Patches), Guid);
+            new Harmony(Guid).CreateClassProcessor(typeof(Patches)).Patch();
 
             Mods.Patch(typeof(ImmortalPatches), "Immortal");
             Mods.Patch(typeof(GameSpeedPatches), "GameSpeed");

@@ -1,0 +1,6 @@
+// Stand-in for the host (the game): one hit on an enemy.
+public struct HitInstance
+{
+    public int DamageDealt;
+    public bool NonLethal;
+}
