@@ -223,9 +223,11 @@ namespace Encore
             chipRadiant = ChipOf(new Color(0.98f, 0.55f, 0.85f));
 
             // A copy of the standard skin keeps every style the scroll views look up by name;
-            // only the vertical bar is restyled.
+            // only the vertical bar is restyled, on copies of its styles (which keep their names).
             Skin = Object.Instantiate(GUI.skin);
             Skin.hideFlags = HideFlags.HideAndDontSave;
+            Skin.verticalScrollbar = new GUIStyle(GUI.skin.verticalScrollbar);
+            Skin.verticalScrollbarThumb = new GUIStyle(GUI.skin.verticalScrollbarThumb);
             Skin.verticalScrollbar.normal.background = track;
             Skin.verticalScrollbar.border = new RectOffset(0, 0, 0, 0);
             Skin.verticalScrollbarThumb.normal.background = thumb;
