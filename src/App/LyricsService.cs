@@ -28,7 +28,7 @@ public static class LyricsService
         return c;
     }
 
-    private sealed class Entry
+    internal sealed class Entry
     {
         public double? Duration;
         public string? Plain;
@@ -103,7 +103,7 @@ public static class LyricsService
         return list;
     }
 
-    private static Entry Read(JsonElement el)
+    internal static Entry Read(JsonElement el)
     {
         var e = new Entry();
         if (el.TryGetProperty("duration", out var d) && d.ValueKind == JsonValueKind.Number) e.Duration = d.GetDouble();
@@ -118,7 +118,7 @@ public static class LyricsService
     /// A search returns the album cut, the radio edit and the extended mix as separate records.
     /// Without a duration, the first synced record wins, else the first plain one.
     /// </summary>
-    private static Entry? PickBest(List<Entry> entries, double duration)
+    internal static Entry? PickBest(List<Entry> entries, double duration)
     {
         if (entries.Count == 0) return null;
         if (duration <= 0)
@@ -135,7 +135,7 @@ public static class LyricsService
             ?? entries.FirstOrDefault(e => !string.IsNullOrEmpty(e.Plain) && Matches(e, 10));
     }
 
-    private static LyricsResult? Interpret(Entry e)
+    internal static LyricsResult? Interpret(Entry e)
     {
         // Instrumental wins even when the record also carries lyrics text.
         if (e.Instrumental) return new LyricsResult { Kind = LyricsKind.Instrumental };

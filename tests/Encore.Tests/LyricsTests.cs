@@ -19,4 +19,28 @@ public class LyricsTests
     [InlineData("Song (Remix)", "Song (Remix)")]
     [InlineData(" - Dash First", "- Dash First")]
     public void TitlesAreCleanedForSearching(string title, string clean) => Assert.Equal(clean, LyricsService.CleanTitle(title));
+
+    private static LyricsService.Entry Entry(string json) => LyricsService.Read(System.Text.Json.JsonDocument.Parse(json).RootElement);
+
+    [Fact]
+    public void AnswersAreReadAsInstrumentalSyncedOrPlain()
+    {
+        Assert.Equal(LyricsKind.Instrumental, LyricsService.Interpret(Entry("""{"instrumental":true,"plainLyrics":"la"}"""))!.Kind);
+        Assert.Equal(LyricsKind.Synced, LyricsService.Interpret(Entry("""{"syncedLyrics":"[00:01.00]Hi","plainLyrics":"Hi"}"""))!.Kind);
+        // An LRC that tags nothing falls through to the plain text; a record with neither shows nothing.
+        Assert.Equal("Hi", LyricsService.Interpret(Entry("""{"syncedLyrics":"Hi","plainLyrics":"Hi"}"""))!.PlainText);
+        Assert.Null(LyricsService.Interpret(Entry("""{"plainLyrics":null,"duration":"x"}""")));
+    }
+
+    [Fact]
+    public void SearchResultsPreferSyncedVersionsTimedForTheTrack()
+    {
+        var plain = Entry("""{"duration":200,"plainLyrics":"p"}""");
+        var far = Entry("""{"duration":208,"syncedLyrics":"[00:01.00]far"}""");
+        var near = Entry("""{"duration":201,"syncedLyrics":"[00:01.00]near"}""");
+        Assert.Same(near, LyricsService.PickBest([plain, far, near], 200));
+        Assert.Same(far, LyricsService.PickBest([plain, far], 200));
+        Assert.Same(plain, LyricsService.PickBest([plain, Entry("""{"duration":260,"syncedLyrics":"x"}""")], 200));
+        Assert.Same(far, LyricsService.PickBest([plain, far], 0));
+    }
 }
