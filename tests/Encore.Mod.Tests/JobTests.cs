@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Encore;
@@ -10,7 +11,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 // One test a mod job, run through the host example as a user runs it. The host lives once a
-// process; each test starts in the start room with the menu shut, no run, fresh presets and stats.
+// process; each test starts in the start room with the menu shut on its Presets tab, no run, fresh presets and stats.
 public class JobTests
 {
     static readonly string Root = Path.Combine(Path.GetTempPath(), "encore-host-" + Guid.NewGuid().ToString("N"));
@@ -21,10 +22,13 @@ public class JobTests
         Host.Start(Root, log);
         BepInEx.Paths.SetRoot(Root);
         if (Plugin.MenuOpen) Run("key End");
+        if (DoubleDamageMod.IsEnabled) Run("key Quote");
         Runner.Stop();
         foreach (var (section, key, value) in new[] { ("Mode", "Hitless", "false"), ("Mode", "RestartOnDeath", "false"),
-            ("Mode", "GameSpeed", "100"), ("General", "Language", "en"), ("Keys", "BindNeedle", "") })
+            ("Mode", "GameSpeed", "100"), ("General", "Language", "en"), ("Keys", "BindNeedle", ""), ("Build", "SkillsOff", ""),
+            ("General", "LogFrameLoad", "false") })
             Set(section, key, value);
+        Run("key End", "click PRESETS", "key End");
         Loop.LoadScene(Host.StartRoom);
         Run("frames 2");
         if (Directory.Exists(Path.GetDirectoryName(PresetStore.FilePath))) Directory.Delete(Path.GetDirectoryName(PresetStore.FilePath), true);
@@ -131,5 +135,79 @@ public class JobTests
     {
         Set("General", "Language", "ru");
         Assert.Contains("button \"СТАТИСТИКА\"", Run("key End", "draw"));
+    }
+
+    [Fact]
+    public void PresetsAreMadeRenamedAndDeletedInTheTab()
+    {
+        Run("key End", "click NEW", "click encore-name", "type 2", "click OK");
+        Assert.Equal("My preset2", PresetStore.Selected.Name);
+        Assert.Equal(10, PresetStore.Data.Presets.Count);
+        Run("click DELETE");
+        Assert.Equal(10, PresetStore.Data.Presets.Count);
+        Run("click SURE?");
+        Assert.DoesNotContain(PresetStore.Data.Presets, p => p.Name == "My preset2");
+        Assert.Equal(9, PresetStore.Data.Presets.Count);
+    }
+
+    [Fact]
+    public void RollMakesTheRandomPresetAndATypedSeedRollsTheSameOrderAgain()
+    {
+        Run("key End", "click ROLL", "click encore-seed", "type S1", "key Return");
+        Assert.Equal("random", PresetStore.Selected.Id);
+        string order = string.Join(",", PresetStore.Selected.Entries.Select(e => e.Boss));
+        log.GetStringBuilder().Clear();
+        Assert.Contains("S1, введён вручную)", Run("click ROLL"));
+        Assert.Equal(order, string.Join(",", PresetStore.Selected.Entries.Select(e => e.Boss)));
+    }
+
+    [Fact]
+    public void ABossPhaseSwapsTheHealthTableForItsFightOnly()
+    {
+        // Bell Beast, the third fight, phase 2 of 3 in the Bosses tab.
+        Run("key End", "click BOSSES", "click @960,551", "key End", "key PageDown", "frames 5", "win", "frames 5", "win", "frames 5");
+        Assert.Contains("Bell Beast: phase 2 only (здоровье 200, таблица фаз GoP подменена)", log.ToString());
+        Assert.Equal(200, EnemyHp.enemies["Bell Beast"].hpFullDict["Attuned"]);
+        Assert.Contains("Bell Beast beaten with 200 health left", Run("win", "frames 5"));
+        Assert.Equal(600, EnemyHp.enemies["Bell Beast"].hpFullDict["Attuned"]);
+    }
+
+    [Fact]
+    public void ASkillTurnedOffInTheBindingsTabIsTakenAgainAtTheStart()
+    {
+        Assert.Contains("\"Swift Step: off\"", Run("key End", "click BINDINGS", "click Swift Step", "draw"));
+        PlayerData.instance.hasDash = true;   // as after the save is loaded again
+        Assert.Contains("Attuned · -dash · hits: 0", Run("key End", "key PageDown", "frames 5", "draw"));
+        Assert.False(PlayerData.instance.hasDash);
+        PlayerData.instance.hasDash = true;
+    }
+
+    [Fact]
+    public void ClearingTheSegmentShowsAToast()
+    {
+        Run("key PageDown", "frames 5");
+        for (int i = 0; i < 5; i++) Run("win", "frames 5");
+        Assert.Contains("label \"«P5 · segment 1» — Segment cleared hitless!\"", Run("draw"));
+    }
+
+    [Fact]
+    public void HitCounterCountsAHitAndPResetsIt()
+    {
+        Assert.Contains("box \"HITS: 1\"", Run("key P", "hit", "draw"));
+        Assert.Contains("box \"HITS: 0\"", Run("key P", "draw"));
+    }
+
+    [Fact]
+    public void QuoteTurnsOnDoubleDamage()
+    {
+        Assert.Contains("box \"DOUBLE DAMAGE: ON (x2)\"", Run("key Quote", "draw"));
+        Assert.Contains("hero health 3/5", Run("hit"));
+    }
+
+    [Fact]
+    public void FrameLoadIsSummedUpEvery30Seconds()
+    {
+        Set("General", "LogFrameLoad", "true");
+        Assert.Contains("Нагрузка за 30 с (60 кадров/с)", Run("key End", "frames 1810"));
     }
 }
