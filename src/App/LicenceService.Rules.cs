@@ -19,7 +19,8 @@ public sealed partial class LicenceService
 
     /// <summary>
     /// Takes a server's answer into the record: an Ok keeps the key and its token (the key sent when
-    /// the answer names none), a Freed drops both. Any answer but Offline counts as a check.
+    /// the answer names none); a Freed, or a key the server no longer holds for this PC, drops both,
+    /// so the hub asks for a key again. Any answer but Offline counts as a check.
     /// </summary>
     public static void Take(LicenseRecord record, LicenseReply reply, string sentKey, DateTime now)
     {
@@ -29,7 +30,7 @@ public sealed partial class LicenceService
             record.Key = reply.Key.Length > 0 ? reply.Key : sentKey;
             record.Token = reply.Token;
         }
-        else if (reply.Kind == ReplyKind.Freed)
+        else if (reply.Kind is ReplyKind.Freed or ReplyKind.Moved or ReplyKind.Refunded or ReplyKind.NotActive or ReplyKind.UnknownKey)
         {
             record.Key = null;
             record.Token = null;

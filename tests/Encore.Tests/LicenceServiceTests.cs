@@ -26,7 +26,7 @@ public class LicenceServiceTests
     }
 
     [Fact]
-    public void OkKeepsKeyAndTokenFreedDropsThemOfflineChangesNothing()
+    public void OkKeepsKeyAndTokenFreedOrMovedDropThemOfflineChangesNothing()
     {
         var r = new LicenseRecord { Key = "OLD", Token = "t0" };
         LicenceService.Take(r, new LicenseReply { Kind = ReplyKind.Offline }, Key, Now);
@@ -34,6 +34,10 @@ public class LicenceServiceTests
         LicenceService.Take(r, new LicenseReply { Kind = ReplyKind.Ok, Token = "t1" }, Key, Now);
         Assert.Equal((Key, "t1", (DateTime?)Now), (r.Key, r.Token, r.LastCheck));
         LicenceService.Take(r, new LicenseReply { Kind = ReplyKind.Freed }, Key, Now);
+        Assert.Equal((null, null), (r.Key, r.Token));
+        // Moved elsewhere: the key goes too, so the hub offers its key field again.
+        (r.Key, r.Token) = (Key, "t1");
+        LicenceService.Take(r, new LicenseReply { Kind = ReplyKind.Moved }, Key, Now);
         Assert.Equal((null, null), (r.Key, r.Token));
     }
 
