@@ -57,6 +57,18 @@ public class JobTests
     }
 
     [Fact]
+    public void TheWindowUsesTheGameFontUnlessTurnedOff()
+    {
+        var font = new Font("GameSerif");
+        Set("General", "GameFont", "false");
+        Run("key End", "frames 1");
+        Assert.Null(Theme.Skin.font);
+        Set("General", "GameFont", "true");
+        Run("frames 1");
+        Assert.Same(font, Theme.Skin.font);
+    }
+
+    [Fact]
     public void PageDownStartsTheSelectedPreset()
     {
         Assert.Contains("P5 · segment 1 · 1/5 · Moss Mother (Weave_03) · Attuned", Run("key PageDown", "frames 5", "draw"));
