@@ -574,7 +574,7 @@ namespace Encore
         /// V2 has no missedMax, and plain SendRandomEvent has only events and weights. Absent
         /// fields stay null.
         /// </summary>
-        static bool Parts(FsmStateAction action, out FsmEvent[] events, out FsmFloat[] weights,
+        internal static bool Parts(FsmStateAction action, out FsmEvent[] events, out FsmFloat[] weights,
             out FsmInt[] eventMax, out FsmInt[] missedMax)
         {
             events = null;

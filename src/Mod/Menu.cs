@@ -1033,8 +1033,9 @@ namespace Encore
                     // A rebalanced set equal to the game's is stored as null. It then reads as "as
                     // in game" and lights that button.
                     PresetStore.SetTypeChances(e, SameAs(next, spec.Vanilla) ? null : next);
-                    status = Runner.Display(e.Boss) + ": " + SummonData.DescribeChance(e.Boss, SummonData.ChanceValues(e))
-                        + (SameAs(next, spec.Vanilla) ? L.T("как в игре", "as in the game") : "") + ".";
+                    string said = SummonData.DescribeChance(e.Boss, SummonData.ChanceValues(e));
+                    status = Runner.Display(e.Boss) + ": " + said
+                        + (SameAs(next, spec.Vanilla) ? (said.Length > 0 ? ", " : "") + L.T("как в игре", "as in the game") : "") + ".";
                     // Later steppers in this same frame show the rebalanced values.
                     percents = next;
                 }

@@ -548,7 +548,7 @@ namespace Encore
                 FsmEvent[] events;
                 FsmFloat[] weights;
                 FsmInt[] eventMax, missedMax;
-                if (!RandomParts(a, out events, out weights, out eventMax, out missedMax) || events == null || weights == null)
+                if (!Attacks.Parts(a, out events, out weights, out eventMax, out missedMax) || events == null || weights == null)
                     continue;
                 int idx = -1;
                 for (int i = 0; i < events.Length; i++)
@@ -604,7 +604,7 @@ namespace Encore
                 FsmEvent[] events;
                 FsmFloat[] weights;
                 FsmInt[] eventMax, missedMax;
-                if (!RandomParts(a, out events, out weights, out eventMax, out missedMax) || events == null || weights == null)
+                if (!Attacks.Parts(a, out events, out weights, out eventMax, out missedMax) || events == null || weights == null)
                     continue;
                 int set = 0;
                 for (int i = 0; i < events.Length && i < weights.Length; i++)
