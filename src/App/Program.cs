@@ -46,6 +46,9 @@ internal static class Program
         }
 
         Log.Write("start");
+        // The installed copy registers itself on every start, so a moved or updated copy shows its
+        // place and version in Settings › Apps.
+        if (Installer.IsInstalledCopy) Installer.Register();
         WForms.Application.EnableVisualStyles();
 
         // OnExplicitShutdown stops the app from quitting when the last window closes. Hiding the
