@@ -69,10 +69,11 @@ internal static class PhaseUnravel {
 		int full;
 		int[] row = PhaseFind.Row(key, out full);
 		if (p2Var == null || row == null || row.Length != 3) return false;
-		// GoP sets hp to the full value and «P2 HP» to what is left after phase 1.
-		if (hm.hp != full || p2Var.Value != full - row[0]) return false;
+		// GoP sets hp to the full value and «P2 HP» to what is left after phase 1; PhaseKick, which
+		// ticks first, may already have taken its point off.
+		if (hm.hp > full || p2Var.Value != full - row[0]) return false;
 		ready = true;
-		startHp = hm.hp;
+		startHp = full;
 		p2 = p2Var.Value;
 		p3 = PhaseLock.UnravelP3(p2, row[1]);
 		// A threshold of 0 or less is never crossed (phase 1 only), so there is nothing to move.

@@ -5,6 +5,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Encore;
 using Gods_Of_Pharloom;
+using HutongGames.PlayMaker;
 using ModHost;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -182,6 +183,42 @@ public class JobTests
         Assert.Equal(200, EnemyHp.enemies["Bell Beast"].hpFullDict["Attuned"]);
         Assert.Contains("Bell Beast beaten with 200 health left", Run("win", "frames 5"));
         Assert.Equal(600, EnemyHp.enemies["Bell Beast"].hpFullDict["Attuned"]);
+    }
+
+    [Fact]
+    public void AKickedPhaseChangeStillLocksTheUnravelledInPhaseTwo()
+    {
+        // GoP sets only «P2 HP»; once the kick starts phase 2, the same variable must keep phase 3 away.
+        var table = new EnemyHp { phases = new[] { new EnemyHp.Phase(), new EnemyHp.Phase(), new EnemyHp.Phase() } };
+        foreach (var p in table.phases) p.hpDict["Attuned"] = 200;
+        table.hpFullDict["Attuned"] = 600;
+        EnemyHp.enemies["The Unravelled"] = EnemyHp.enemies["Conductor Boss"] = table;   // the host gives health by object name
+        var room = BossScene.bosses["The Unravelled"] = new BossScene { sceneName = "Boss_Unravelled" };
+        GodsOfPharloomMod.customScenes.Add(room);
+        var p2 = new FsmInt { Name = "P2 HP" };
+        Action<UnityEngine.SceneManagement.Scene> build = s =>
+        {
+            var boss = UnityEngine.Object.FindObjectsByType<HealthManager>(FindObjectsSortMode.None).FirstOrDefault(h => h.name == "The Unravelled");
+            if (boss == null) return;
+            boss.name = "Conductor Boss";
+            boss.gameObject.AddComponent<PlayMakerFSM>().FsmName = "Control";
+            boss.GetComponent<PlayMakerFSM>().FsmVariables.IntVariables = new[] { p2 };
+        };
+        Loop.SceneBuilt += build;
+        try
+        {
+            PresetStore.Selected.Entries.Insert(0, new Entry { Boss = "The Unravelled", Phase = 2 });
+            Assert.Contains("смена фаз до фазы 2 запущена без удара", Run("key PageDown", "frames 60"));
+            Assert.Equal(0, p2.Value);
+        }
+        finally
+        {
+            Loop.SceneBuilt -= build;
+            BossScene.bosses.Remove("The Unravelled");
+            EnemyHp.enemies.Remove("The Unravelled");
+            EnemyHp.enemies.Remove("Conductor Boss");
+            GodsOfPharloomMod.customScenes.Remove(room);
+        }
     }
 
     [Fact]
