@@ -52,21 +52,28 @@ public sealed class Settings
     /// is repaired.</summary>
     public static Settings Load()
     {
-        Settings s;
-        try { s = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), Json) ?? new(); }
-        catch { s = new(); }
+        var s = Read<Settings>(FilePath);
         Directory.CreateDirectory(Folder);
         s.Repaired();
         return s;
     }
 
-    public void Save()
+    public void Save() => Write(FilePath, this);
+
+    /// <summary>A file in Folder; a missing or unreadable one gives a new T.</summary>
+    internal static T Read<T>(string path) where T : new()
+    {
+        try { return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json) ?? new(); }
+        catch { return new(); }
+    }
+
+    /// <summary>Written beside and moved over, so a crash mid-write leaves the old file whole.</summary>
+    internal static void Write<T>(string path, T value)
     {
         Directory.CreateDirectory(Folder);
-        // Written beside and moved over, so a crash mid-write leaves the old file whole.
-        string temp = FilePath + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
-        File.Move(temp, FilePath, overwrite: true);
+        string temp = path + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(value, Json));
+        File.Move(temp, path, overwrite: true);
     }
 
     /// <summary>Puts every value back in range: sections and lists that are missing, looks, sizes,

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.Json;
 
 namespace Encore;
 
@@ -21,20 +20,12 @@ public sealed class UserData
     /// <summary>A missing or unreadable file gives empty data.</summary>
     public static UserData Load()
     {
-        UserData d;
-        try { d = JsonSerializer.Deserialize<UserData>(File.ReadAllText(FilePath), Settings.Json) ?? new(); }
-        catch { d = new(); }
+        var d = Settings.Read<UserData>(FilePath);
         d.Notes ??= []; d.Timers ??= []; d.Stopwatch ??= new(); d.Reminders ??= [];
         return d;
     }
 
-    public void Save()
-    {
-        Directory.CreateDirectory(Settings.Folder);
-        string temp = FilePath + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(this, Settings.Json));
-        File.Move(temp, FilePath, overwrite: true);
-    }
+    public void Save() => Settings.Write(FilePath, this);
 
     /// <summary>The running timer that ends first.</summary>
     public TimerItem? NextTimer(DateTime now) =>
