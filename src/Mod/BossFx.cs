@@ -423,7 +423,7 @@ namespace Encore
             return true;
         }
 
-        static HealthManager FindBoss(string name, string sceneName)
+        internal static HealthManager FindBoss(string name, string sceneName)
         {
             // Includes inactive objects, so a boss that is not yet shown is still found. The first
             // name match in the room wins.

@@ -4,7 +4,7 @@ using System;
 using HutongGames.PlayMaker;
 using UnityEngine;
 
-// Общее для помощников фаз: поиск FSM и здоровья босса в его комнате, строка таблицы GoP
+// Общее для помощников фаз: поиск FSM в комнате босса, строка таблицы GoP
 // для текущей сложности и вставка своего действия в состояние.
 
 internal static class PhaseFind {
@@ -13,12 +13,6 @@ internal static class PhaseFind {
 		// match in the room wins.
 		foreach (PlayMakerFSM f in UnityEngine.Object.FindObjectsByType<PlayMakerFSM>(FindObjectsInactive.Include, FindObjectsSortMode.None))
 			if (f.FsmName == fsmName && f.gameObject.name == objectName && f.Fsm != null && Rooms.Same(f.gameObject.scene.name, scene)) return f;
-		return null;
-	}
-
-	internal static HealthManager FindBoss(string objectName, string scene) {
-		foreach (HealthManager hm in UnityEngine.Object.FindObjectsByType<HealthManager>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-			if (hm.gameObject.name == objectName && Rooms.Same(hm.gameObject.scene.name, scene)) return hm;
 		return null;
 	}
 

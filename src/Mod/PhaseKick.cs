@@ -57,7 +57,7 @@ internal static class PhaseKick {
 			}
 			next = now + FindEvery;
 			int full;
-			hm = PhaseFind.FindBoss(objectName, scene);
+			hm = BossFx.FindBoss(objectName, scene);
 			// The kick waits until GoP has given the boss the table's health.
 			if (hm == null || PhaseFind.Row(key, out full) == null || hm.hp != full) return;
 			ready = true;

@@ -61,7 +61,7 @@ internal static class PhaseUnravel {
 	}
 
 	private static bool Ready() {
-		hm = PhaseFind.FindBoss(objectName, scene);
+		hm = BossFx.FindBoss(objectName, scene);
 		if (hm == null) return false;
 		p2Var = null;
 		foreach (PlayMakerFSM f in hm.GetComponents<PlayMakerFSM>())
