@@ -313,5 +313,5 @@ internal static class PaintCore
     /// <summary>
     /// Channels are treated as 0 to 1, and anything outside is clamped before scaling to 255.
     /// </summary>
-    static byte ToByte(float v) => (byte)Math.Round(Clamp01(v) * 255);
+    internal static byte ToByte(float v) => (byte)Math.Round(Clamp01(v) * 255);
 }

@@ -279,12 +279,7 @@ namespace Encore
 
         private static Texture2D Flat(Color color, float alpha)
         {
-            return Upload(1, 1, new[] { Byte(color.r), Byte(color.g), Byte(color.b), Byte(alpha) });
-        }
-
-        private static byte Byte(float v)
-        {
-            return (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
+            return Upload(1, 1, new[] { PaintCore.ToByte(color.r), PaintCore.ToByte(color.g), PaintCore.ToByte(color.b), PaintCore.ToByte(alpha) });
         }
 
         private static Rgba Of(Color color, float alpha)
