@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Management;
 using System.Net.NetworkInformation;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
@@ -6,9 +8,10 @@ using Forms = System.Windows.Forms;
 namespace Encore;
 
 /// <summary>
-/// Readings of this PC, taken once a second while anything listens: processor, memory, network and
-/// battery. Graphics load and temperature Windows gives only through extra packages, so they stay
-/// null, and the views say the PC does not report them.
+/// Readings of this PC, taken once a second while anything listens: processor, memory, network,
+/// battery, graphics load (the "GPU Engine" counters) and temperature (WMI's thermal zones). A PC
+/// that does not report the last two, or refuses them, leaves them null and is not asked again, and
+/// the views say the PC does not report them.
 /// </summary>
 public sealed class Stats
 {
@@ -19,6 +22,8 @@ public sealed class Stats
     private int _listeners;
     private (long idle, long busy) _cpu;
     private (long down, long up, DateTime at) _net;
+    private readonly Dictionary<string, PerformanceCounter> _engines = [];
+    private bool _noGpu, _noTemperature;
 
     /// <summary>Raised on the UI thread after each reading.</summary>
     public event Action? Changed;
@@ -27,9 +32,10 @@ public sealed class Stats
     public double Cpu { get; private set; }
     /// <summary>The last 60 readings of Cpu, oldest first.</summary>
     public IReadOnlyList<double> CpuHistory => _history;
-    public double? Gpu { get; }
+    /// <summary>0 to 1.</summary>
+    public double? Gpu { get; private set; }
     /// <summary>°C.</summary>
-    public double? Temperature { get; }
+    public double? Temperature { get; private set; }
     /// <summary>0 to 1.</summary>
     public double MemoryUsed { get; private set; }
     public ulong MemoryTotal { get; private set; }
@@ -132,6 +138,58 @@ public sealed class Stats
         {
             Log.Write("stats", e);
         }
+        Gpu = ReadGpu();
+        Temperature = ReadTemperature();
         Changed?.Invoke();
+    }
+
+    /// <summary>The 3D engines' utilisation summed over every process that uses them.</summary>
+    private double? ReadGpu()
+    {
+        if (_noGpu) return null;
+        try
+        {
+            var names = new PerformanceCounterCategory("GPU Engine").GetInstanceNames().Where(name => name.Contains("engtype_3D")).ToHashSet();
+            if (names.Count == 0) throw new InvalidOperationException("no 3D engine is reported");
+            foreach (var gone in _engines.Keys.Except(names).ToList())
+            {
+                _engines[gone].Dispose();
+                _engines.Remove(gone);
+            }
+            foreach (var name in names.Where(name => !_engines.ContainsKey(name)))
+                _engines[name] = new PerformanceCounter("GPU Engine", "Utilization Percentage", name, true);
+            double sum = 0;
+            foreach (var (name, counter) in _engines.ToList())
+            {
+                // A process that ends between the listing and the reading takes its instance with it.
+                try { sum += counter.NextValue(); }
+                catch (InvalidOperationException) { counter.Dispose(); _engines.Remove(name); }
+            }
+            return Math.Clamp(sum / 100, 0, 1);
+        }
+        catch (Exception e)
+        {
+            Log.Write("stats gpu", e);
+            _noGpu = true;
+            return null;
+        }
+    }
+
+    /// <summary>The warmest ACPI thermal zone; WMI gives tenths of a kelvin.</summary>
+    private double? ReadTemperature()
+    {
+        if (_noTemperature) return null;
+        try
+        {
+            using var search = new ManagementObjectSearcher(@"root\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
+            var tenths = search.Get().Cast<ManagementBaseObject>().Select(zone => Convert.ToDouble(zone["CurrentTemperature"])).ToList();
+            if (tenths.Count > 0) return tenths.Max() / 10 - 273.15;
+        }
+        catch (Exception e)
+        {
+            Log.Write("stats temperature", e);
+        }
+        _noTemperature = true;
+        return null;
     }
 }
