@@ -5,7 +5,7 @@ public sealed class LookSettings
 {
     /// <summary>"system", "light" or "dark".</summary>
     public string Mode { get; set; } = "system";
-    public string Accent { get; set; } = "#FF6F5B";
+    public string Accent { get; set; } = "#FF7A59";
     /// <summary>0 is a flat panel, 1 full glass.</summary>
     public double Glass { get; set; } = 0.7;
     /// <summary>0 to 0.9.</summary>

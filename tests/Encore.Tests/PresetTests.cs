@@ -36,7 +36,7 @@ public class PresetTests
     public void ImportClampsTheLookAndAPresetWithoutWidgetsLeavesThemAlone()
     {
         var p = Preset.Import("""{"encore":"preset","version":1,"preset":{"look":{"glass":7,"accent":"red","mode":"neon"},"type":{"size":9,"weight":1000}}}""", out _)!;
-        Assert.Equal((1.0, "#FF6F5B", "system", 1.5, 700), (p.Look.Glass, p.Look.Accent, p.Look.Mode, p.Type.Size, p.Type.Weight));
+        Assert.Equal((1.0, "#FF7A59", "system", 1.5, 700), (p.Look.Glass, p.Look.Accent, p.Look.Mode, p.Type.Size, p.Type.Weight));
         var s = new Settings();
         s.Widgets.Add(new WidgetState { Kind = "notes" });
         p.Apply(s, look: true, type: true, widgets: p.Widgets != null);
