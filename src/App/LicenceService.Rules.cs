@@ -7,13 +7,12 @@ namespace Encore;
 public sealed partial class LicenceService
 {
     /// <summary>
-    /// Stamps the trial once: the earlier of the record's start and the copy kept outside the
-    /// settings wins, and only when neither exists does the trial start now. LastSeen only moves
-    /// forward, so a clock set back is caught (LicenseRules.State).
+    /// Stamps the trial once: only when the record has no start does the trial start now. LastSeen
+    /// only moves forward, so a clock set back is caught (LicenseRules.State).
     /// </summary>
-    public static void Touch(LicenseRecord record, DateTime? stamp, DateTime now)
+    public static void Touch(LicenseRecord record, DateTime now)
     {
-        record.TrialStart = new[] { record.TrialStart, stamp }.Min() ?? now;
+        record.TrialStart ??= now;
         if (!(record.LastSeen >= now)) record.LastSeen = now;
     }
 

@@ -31,9 +31,7 @@ public sealed partial class LicenceService(AppController app)
 
     public void Start()
     {
-        var stamp = ReadStamp();
-        Touch(Record, stamp, DateTime.UtcNow);
-        if (stamp != Record.TrialStart) WriteStamp(Record.TrialStart!.Value);
+        Touch(Record, DateTime.UtcNow);
         _app.Settings.Save();
         _timer.Tick += (_, _) => Check();
         _timer.Start();
@@ -66,7 +64,7 @@ public sealed partial class LicenceService(AppController app)
     {
         try
         {
-            Touch(Record, null, DateTime.UtcNow);
+            Touch(Record, DateTime.UtcNow);
             if (RefreshDue(Record, DateTime.UtcNow)) await Refresh();
             Selling = await _client.Selling();
             if (Selling is { } selling)
@@ -82,30 +80,6 @@ public sealed partial class LicenceService(AppController app)
         {
             Log.Write("licence check", e);
         }
-    }
-
-    // The trial's start is kept in the registry too, so deleting it from the settings file does
-    // not start a new trial.
-    private const string StampKey = @"Software\Encore";
-
-    private static DateTime? ReadStamp()
-    {
-        try
-        {
-            using var key = Registry.CurrentUser.OpenSubKey(StampKey);
-            return key?.GetValue("TrialStart") is long ticks ? DateTime.FromBinary(ticks) : null;
-        }
-        catch { return null; }
-    }
-
-    private static void WriteStamp(DateTime start)
-    {
-        try
-        {
-            using var key = Registry.CurrentUser.CreateSubKey(StampKey);
-            key.SetValue("TrialStart", start.ToBinary(), RegistryValueKind.QWord);
-        }
-        catch (Exception e) { Log.Write("licence stamp", e); }
     }
 
     /// <summary>Windows' own id for this installation, which survives renaming the PC; the PC's name when it cannot be read.</summary>

@@ -11,17 +11,12 @@ public class LicenceServiceTests
     public void TrialIsStampedOnceAndLastSeenOnlyMovesForward()
     {
         var r = new LicenseRecord();
-        LicenceService.Touch(r, null, Now);
+        LicenceService.Touch(r, Now);
         Assert.Equal((Now, Now), (r.TrialStart, r.LastSeen));
-        // Deleted from the settings, or moved later there: the copy outside them wins.
-        r.TrialStart = null;
-        LicenceService.Touch(r, Now, Now.AddDays(9));
-        Assert.Equal(Now, r.TrialStart);
-        r.TrialStart = Now.AddDays(5);
-        LicenceService.Touch(r, Now, Now.AddDays(9));
-        Assert.Equal(Now, r.TrialStart);
+        LicenceService.Touch(r, Now.AddDays(9));
+        Assert.Equal((Now, Now.AddDays(9)), (r.TrialStart, r.LastSeen));
         // A clock set back leaves LastSeen where it was.
-        LicenceService.Touch(r, null, Now.AddDays(-5));
+        LicenceService.Touch(r, Now.AddDays(-5));
         Assert.Equal(Now.AddDays(9), r.LastSeen);
     }
 
