@@ -20,9 +20,10 @@ internal static class Program
             return;
         }
 
-        // A build started from a bin folder, or with --portable, counts as running in place and is
-        // never offered the installer.
+        // A build started from a bin folder, with --portable, or restarted by an update (--updated)
+        // counts as running in place and is never offered the installer.
         var running = args.Contains("--portable", StringComparer.OrdinalIgnoreCase)
+                   || args.Contains("--updated", StringComparer.OrdinalIgnoreCase)
                    || (Environment.ProcessPath ?? "").Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         if (!running && Installer.OfferInstall())
             return;
