@@ -1,6 +1,6 @@
 // Stand-in for the host: a PlayMaker state machine. Entering a state runs its enabled actions' OnEnter
 // in order; once all of them have finished, FINISHED is raised; an event follows the active state's
-// transition of that name.
+// transition of that name. Each frame the active state's unfinished actions run their OnUpdate.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,7 @@ namespace HutongGames.PlayMaker
         const int MaxLoop = 1000;
         FsmState next;
         bool entering;
+        int entries;
 
         public string Name { get; set; }
         public PlayMakerFSM Owner { get; internal set; }
@@ -37,6 +38,7 @@ namespace HutongGames.PlayMaker
         public void Event(string eventName)
         {
             if (ActiveState == null) return;
+            StandIn.Events.Raise(this, eventName);
             foreach (FsmTransition t in ActiveState.Transitions)
                 if (t != null && t.EventName == eventName) { SwitchState(t.ToFsmState ?? GetState(t.ToState)); return; }
         }
@@ -63,9 +65,20 @@ namespace HutongGames.PlayMaker
             finally { entering = false; next = null; }
         }
 
+        // Once a frame (PlayMakerFSM's Update), until an action leaves the state.
+        internal void Update()
+        {
+            FsmState state = ActiveState;
+            if (state == null) return;
+            int at = entries;
+            foreach (FsmStateAction a in state.Actions)
+                if (entries == at && a != null && a.Enabled && !a.Finished) a.OnUpdate();
+        }
+
         void Enter(FsmState state)
         {
             ActiveState = state;
+            entries++;
             foreach (FsmStateAction a in state.Actions) if (a != null) a.Begin(this, state);
             foreach (FsmStateAction a in state.Actions)
             {

@@ -1,4 +1,5 @@
-// Stand-in for the host: the base of every FSM action. An action is done once it calls Finish.
+// Stand-in for the host: the base of every FSM action. An action is done once it calls Finish, in
+// OnEnter or in an OnUpdate of a later frame.
 using UnityEngine;
 
 namespace HutongGames.PlayMaker
@@ -19,6 +20,8 @@ namespace HutongGames.PlayMaker
         }
 
         public virtual void OnEnter() { }
+
+        public virtual void OnUpdate() { }
 
         public void Finish()
         {

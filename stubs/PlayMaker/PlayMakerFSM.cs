@@ -1,5 +1,5 @@
-// Stand-in for the host: the component that carries one FSM; Unity's Start message starts it. A copy
-// made by Instantiate takes its own FSM on first use.
+// Stand-in for the host: the component that carries one FSM; Unity's Start message starts it and its
+// Update runs it a frame on. A copy made by Instantiate takes its own FSM on first use.
 using HutongGames.PlayMaker;
 using UnityEngine;
 
@@ -24,4 +24,6 @@ public class PlayMakerFSM : MonoBehaviour
     public void SendEvent(string eventName) { Fsm.Event(eventName); }
 
     void Start() { Fsm.Start(); }
+
+    void Update() { Fsm.Update(); }
 }
