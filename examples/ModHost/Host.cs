@@ -7,6 +7,9 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Gods_Of_Pharloom;
+using HutongGames.PlayMaker;
+using HutongGames.PlayMaker.Actions;
+using HutongGames.PlayMaker.StandIn;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -42,6 +45,7 @@ namespace ModHost
             BepInEx.Logging.Logger.Listeners.Clear();
             BepInEx.Logging.Logger.Listeners.Add(new Lines());
             Loop.SceneBuilt += Build;
+            Events.Raised += Told;
 
             // The game: a save, the hero, the game manager, crests and tools.
             PlayerData.instance = new PlayerData
@@ -111,7 +115,8 @@ namespace ModHost
 
         static BossScene Boss(string name, string scene) => BossScene.bosses[name] = Room(scene);
 
-        // A room's objects: the start room has its gates, a boss room its boss (health from the other mod's table).
+        // A room's objects: the start room has its gates, a boss room its boss (health from the other mod's
+        // table). Bell Beast and Moss Mother (two of her in the Weave room) fight through their "Control" FSMs.
         static void Build(Scene scene)
         {
             if (scene.name == StartRoom)
@@ -123,17 +128,107 @@ namespace ModHost
             var entry = BossScene.bosses.FirstOrDefault(kv => kv.Value.sceneName == scene.name
                 || kv.Value.ascendedVersion?.sceneName == scene.name);
             if (entry.Key == null || scene.name == Bench) return;
-            new GameObject(entry.Key, typeof(HealthManager), typeof(Spawn)).GetComponent<HealthManager>().hp = 300;
+            if (entry.Key == "Bell Beast") BoneBeast(Foe(entry.Key, "Bone Beast"));
+            else if (entry.Key == "Moss Mother")
+                foreach (string name in scene.name == entry.Value.sceneName ? new[] { "Mossbone Mother" } : new[] { "Mossbone Mother 1", "Mossbone Mother 2" })
+                    MossMother(Foe(entry.Key, name));
+            else Foe(entry.Key, entry.Key);
+        }
+
+        static GameObject Foe(string boss, string name)
+        {
+            var go = new GameObject(name, typeof(HealthManager), typeof(Spawn));
+            go.GetComponent<HealthManager>().hp = 300;
+            go.GetComponent<Spawn>().Boss = boss;
+            return go;
         }
 
         // The other mod gives a boss its health from its table when the boss appears (its first frame).
         sealed class Spawn : MonoBehaviour
         {
+            internal string Boss;
+
             void Start()
             {
-                if (EnemyHp.enemies.TryGetValue(name, out EnemyHp table))
+                if (EnemyHp.enemies.TryGetValue(Boss, out EnemyHp table))
                     table.Give(GetComponent<HealthManager>(), BossSequence.currentDifficultMode ?? "Attuned");
             }
+        }
+
+        // After its entrance, Bell Beast picks one of three attacks, each ending back at the choice.
+        static void BoneBeast(GameObject boss) => Control(boss,
+            State("Intro", "FINISHED>Attack Choice", Pause(1f)),
+            State("Attack Choice", "LEAP>Leap,CHARGE>Charge,BURST>Burst", Choice("LEAP", "CHARGE", "BURST")),
+            State("Leap", "FINISHED>Attack Choice", Pause(0.5f)),
+            State("Charge", "FINISHED>Attack Choice", Pause(0.5f)),
+            State("Burst", "FINISHED>Attack Choice", Pause(0.5f)));
+
+        // Moss Mother drops by turns what two choices pick: a crawler (SPAWN) or a rock (FALL). The first choice
+        // takes a rock while she has more than half of her 300 health.
+        static void MossMother(GameObject boss)
+        {
+            FsmInt hp = new FsmInt { Name = "HP" }, half = new FsmInt { Name = "HP Half", Value = 150 };
+            FsmBool spawned = new FsmBool { Name = "Spawned" };
+            PlayMakerFSM fsm = Control(boss,
+                State("Intro", "FINISHED>Drop Type", Pause(1f)),
+                State("Drop Type", "CRAWLER>Crawler,ROCK>Rock", new ReadHp { Store = hp },
+                    new IntCompare { integer1 = hp, integer2 = half, greaterThan = FsmEvent.GetFsmEvent("ROCK") }, Choice("CRAWLER", "ROCK")),
+                State("Crawler", "FINISHED>Drop Type 2", Send("SPAWN"), new SetBoolValue { boolVariable = spawned, boolValue = new FsmBool { Value = true } }, Pause(0.5f)),
+                State("Rock", "FINISHED>Drop Type 2", Send("FALL"), Pause(0.5f)),
+                State("Drop Type 2", "CRAWLER>2nd Crawler,ROCK>Rock - DB", Choice("CRAWLER", "ROCK")),
+                State("2nd Crawler", "FINISHED>Drop Type", Send("SPAWN"), Pause(0.5f)),
+                State("Rock - DB", "FINISHED>Drop Type", Send("FALL"), Pause(0.5f)));
+            fsm.FsmVariables.IntVariables = new[] { hp, half };
+            fsm.FsmVariables.BoolVariables = new[] { spawned };
+        }
+
+        // The boss's "Control" FSM, starting in its first state; Unity starts it on the boss's first frame.
+        static PlayMakerFSM Control(GameObject boss, params FsmState[] states)
+        {
+            var fsm = boss.AddComponent<PlayMakerFSM>();
+            fsm.FsmName = "Control";
+            fsm.Fsm.States = states;
+            return fsm;
+        }
+
+        // exits: "EVENT>State" pairs, comma-separated.
+        static FsmState State(string name, string exits, params FsmStateAction[] actions) => new FsmState(name)
+        {
+            Actions = actions,
+            Transitions = exits.Split(',').Select(e => e.Split('>'))
+                .Select(e => new FsmTransition { FsmEvent = FsmEvent.GetFsmEvent(e[0]), ToState = e[1] }).ToArray(),
+        };
+
+        static Wait Pause(float seconds) => new Wait { time = new FsmFloat { Value = seconds } };
+
+        static SendEventByName Send(string eventName) => new SendEventByName { sendEvent = new FsmString { Value = eventName } };
+
+        // Even odds; an event comes at most twice in a row, and surely once it has missed four times.
+        static SendRandomEventV3 Choice(params string[] events) => new SendRandomEventV3
+        {
+            events = events.Select(FsmEvent.GetFsmEvent).ToArray(),
+            weights = events.Select(e => new FsmFloat { Value = 1f }).ToArray(),
+            eventMax = events.Select(e => new FsmInt { Value = 2 }).ToArray(),
+            missedMax = events.Select(e => new FsmInt { Value = 4 }).ToArray(),
+        };
+
+        // The FSM reads its boss's health.
+        sealed class ReadHp : FsmStateAction
+        {
+            internal FsmInt Store;
+
+            public override void OnEnter()
+            {
+                Store.Value = Owner.GetComponent<HealthManager>().hp;
+                Finish();
+            }
+        }
+
+        // One line when a boss's FSM picks an attack or a drop, or sends SPAWN or FALL.
+        static void Told(Fsm fsm, string eventName)
+        {
+            if (eventName != "FINISHED" && fsm.GameObject.GetComponent<HealthManager>() != null)
+                output.WriteLine(fsm.GameObject.name + ": " + eventName + " (" + fsm.ActiveStateName + ")");
         }
 
         /// <summary>Runs one command (all but frames, draw and quit run one frame); false on quit. Log lines and answers go to output.</summary>
@@ -166,6 +261,14 @@ namespace ModHost
                     foreach (Gui.Item item in Gui.Drawn.Where(i => i.Text.Length > 0 || i.Kind == "field")) output.WriteLine(item);
                     break;
                 case "hit": Hurt(1); Loop.Frame(); break;
+                case "strike":
+                    // The hero's hit lands on the first boss of the room still alive.
+                    HealthManager boss = UnityEngine.Object.FindObjectsByType<HealthManager>(FindObjectsSortMode.None).FirstOrDefault(h => !h.isDead);
+                    if (boss == null) { output.WriteLine("no boss to strike"); break; }
+                    boss.TakeDamage(new HitInstance { DamageDealt = int.Parse(arg) });
+                    output.WriteLine(boss.name + " health " + boss.hp + (boss.isDead ? ", beaten" : ""));
+                    Loop.Frame();
+                    break;
                 case "die": Hurt(PlayerData.instance.health); Loop.Frame(); break;
                 case "win":
                     foreach (HealthManager h in UnityEngine.Object.FindObjectsByType<HealthManager>(FindObjectsSortMode.None))

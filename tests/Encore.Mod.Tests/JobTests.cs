@@ -181,7 +181,9 @@ public class JobTests
         Run("key End", "click BOSSES", "click @960,551", "key End", "key PageDown", "frames 5", "win", "frames 5", "win", "frames 5");
         Assert.Contains("Bell Beast: phase 2 only (здоровье 200, таблица фаз GoP подменена)", log.ToString());
         Assert.Equal(200, EnemyHp.enemies["Bell Beast"].hpFullDict["Attuned"]);
-        Assert.Contains("Bell Beast beaten with 200 health left", Run("win", "frames 5"));
+        // Phase 2's 200, less the point the kick takes to start phase 2 and the strike's 10.
+        Assert.Contains("Bone Beast health 189", Run("strike 10"));
+        Run("win", "frames 5");
         Assert.Equal(600, EnemyHp.enemies["Bell Beast"].hpFullDict["Attuned"]);
     }
 
@@ -192,7 +194,7 @@ public class JobTests
         var table = new EnemyHp { phases = new[] { new EnemyHp.Phase(), new EnemyHp.Phase(), new EnemyHp.Phase() } };
         foreach (var p in table.phases) p.hpDict["Attuned"] = 200;
         table.hpFullDict["Attuned"] = 600;
-        EnemyHp.enemies["The Unravelled"] = EnemyHp.enemies["Conductor Boss"] = table;   // the host gives health by object name
+        EnemyHp.enemies["The Unravelled"] = table;
         var room = BossScene.bosses["The Unravelled"] = new BossScene { sceneName = "Boss_Unravelled" };
         GodsOfPharloomMod.customScenes.Add(room);
         var p2 = new FsmInt { Name = "P2 HP" };
@@ -216,7 +218,6 @@ public class JobTests
             Loop.SceneBuilt -= build;
             BossScene.bosses.Remove("The Unravelled");
             EnemyHp.enemies.Remove("The Unravelled");
-            EnemyHp.enemies.Remove("Conductor Boss");
             GodsOfPharloomMod.customScenes.Remove(room);
         }
     }
