@@ -174,6 +174,57 @@ public class JobTests
         Assert.Equal(order, string.Join(",", PresetStore.Selected.Entries.Select(e => e.Boss)));
     }
 
+    // Bell Beast is the third fight of the selected «P5 · segment 1»; Moss Mother (Weave_03) the first.
+    static readonly string[] ToBellBeast = { "key PageDown", "frames 5", "win", "frames 5", "win", "frames 5" };
+
+    [Fact]
+    public void AnAttackTurnedOffIsNeverPicked()
+    {
+        PresetStore.SetAttack(PresetStore.Selected.Entries[2], 0, true);
+        Run(ToBellBeast);
+        string fight = Run("frames 600");
+        Assert.DoesNotContain("Bone Beast: LEAP", fight);
+        Assert.Contains("Bone Beast: CHARGE", fight);
+        Assert.Contains("Bone Beast: BURST", fight);
+    }
+
+    [Fact]
+    public void ACrawlerLimitOfOneKeepsTheSecondCrawlerBack()
+    {
+        PresetStore.SetSummon(PresetStore.Selected.Entries[0], 0, 1);
+        string fight = Run("key PageDown", "frames 600");
+        Assert.Contains("CRAWLER (Drop Type 2)", fight);
+        Assert.DoesNotContain("SPAWN (2nd Crawler)", fight);
+    }
+
+    [Fact]
+    public void CrawlersAtAHundredPercentAreAllThatIsPicked()
+    {
+        PresetStore.SetTypeChances(PresetStore.Selected.Entries[0], new[] { 100, 0 });
+        string fight = Run("key PageDown", "frames 600");
+        Assert.Contains("CRAWLER (Drop Type)", fight);   // at full health, where she drops only rocks
+        Assert.DoesNotContain("ROCK", fight);
+    }
+
+    [Fact]
+    public void AnImmortalBossOutlivesStrikesPastItsHealth()
+    {
+        PresetStore.SetImmortal(PresetStore.Selected.Entries[2], true);
+        Run(ToBellBeast);
+        string strikes = Run("strike 700", "strike 700");   // of 600
+        Assert.Contains("Bone Beast health 1", strikes);
+        Assert.DoesNotContain("Bone Beast health 0", strikes);
+    }
+
+    [Fact]
+    public void OwnHealthIsWhatTheBossHas()
+    {
+        PresetStore.SetHp(PresetStore.Selected.Entries[2], 123);
+        Run(ToBellBeast);
+        Assert.Contains("Bone Beast health 1", Run("strike 122"));
+        Assert.Contains("Bone Beast health 0, beaten", Run("strike 1"));
+    }
+
     [Fact]
     public void ABossPhaseSwapsTheHealthTableForItsFightOnly()
     {
