@@ -65,6 +65,12 @@ internal static class PhaseEnd {
 
 	internal static void Tick() {
 		if (!armed) return;
+		// A failure warns and disarms, so the work of every later frame still runs.
+		try { Step(); }
+		catch (Exception e) { Plugin.Log.LogWarning("Босс " + boss + ": бой не кончится вместе с фазой " + phase + ": " + e.Message); Disarm(); }
+	}
+
+	private static void Step() {
 		if (!Runner.Active) { Disarm(); return; }
 		if (reached) {
 			control.Fsm.SetState(plan.Death);

@@ -1,5 +1,6 @@
 namespace Encore;
 
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -41,6 +42,12 @@ internal static class PhaseFather {
 
 	internal static void Tick() {
 		if (!armed) return;
+		// A failure warns and disarms, so the work of every later frame still runs.
+		try { Step(); }
+		catch (Exception e) { Plugin.Log.LogWarning("Босс " + boss + ": фонари без здоровья не сломаны: " + e.Message); Disarm(); }
+	}
+
+	private static void Step() {
 		if (!Runner.Active) { Disarm(); return; }
 		float now = Time.unscaledTime;
 		if (now > until) {

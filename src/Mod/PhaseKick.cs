@@ -1,5 +1,6 @@
 namespace Encore;
 
+using System;
 using UnityEngine;
 
 // Запертая фаза без ожидания удара (KickPhaseChange): каждая пропущенная фаза кончается на
@@ -46,6 +47,12 @@ internal static class PhaseKick {
 
 	internal static void Tick() {
 		if (!armed) return;
+		// A failure warns and disarms, so the work of every later frame still runs.
+		try { Step(); }
+		catch (Exception e) { Plugin.Log.LogWarning("Босс " + boss + ": смена фаз до фазы " + phase + " не запущена: " + e.Message); Disarm(); }
+	}
+
+	private static void Step() {
 		if (!Runner.Active) { Disarm(); return; }
 		float now = Time.unscaledTime;
 		if (now < next) return;

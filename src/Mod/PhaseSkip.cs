@@ -1,5 +1,6 @@
 namespace Encore;
 
+using System;
 using System.Collections.Generic;
 using HutongGames.PlayMaker;
 using UnityEngine;
@@ -78,6 +79,12 @@ internal static class PhaseSkip {
 
 	internal static void Tick() {
 		if (!armed) return;
+		// A failure warns and disarms, so the work of every later frame still runs.
+		try { Step(); }
+		catch (Exception e) { Plugin.Log.LogWarning("Босс " + boss + ": паузы смены фаз не пропущены: " + e.Message); Disarm(); }
+	}
+
+	private static void Step() {
 		if (!Runner.Active) { Disarm(); return; }
 		if (patched) return;
 		float now = Time.unscaledTime;

@@ -1,5 +1,6 @@
 namespace Encore;
 
+using System;
 using HutongGames.PlayMaker;
 using UnityEngine;
 
@@ -41,6 +42,12 @@ internal static class PhaseUnravel {
 
 	internal static void Tick() {
 		if (!armed) return;
+		// A failure warns and disarms, so the work of every later frame still runs.
+		try { Step(); }
+		catch (Exception e) { Plugin.Log.LogWarning("Босс " + Boss + ": порог третьей фазы не поставлен: " + e.Message); Disarm(); }
+	}
+
+	private static void Step() {
 		if (!Runner.Active) { Disarm(); return; }
 		float now = Time.unscaledTime;
 		if (now < nextFind) return;
