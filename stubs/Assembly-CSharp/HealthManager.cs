@@ -1,5 +1,5 @@
 // Stand-in for the host (the game): an enemy's health. A NonLethal hit leaves at least 1; at 0 the
-// enemy dies and OnDeath is raised.
+// enemy dies.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,10 +8,7 @@ public class HealthManager : MonoBehaviour
 {
     public int hp;
     int initHp;
-    public float damageScale = 1f;
     public bool isDead;
-
-    public event Action OnDeath;
 
     void Start() { initHp = hp; }
 
@@ -35,11 +32,8 @@ public class HealthManager : MonoBehaviour
         Damage(hit.DamageDealt, hit.NonLethal);
     }
 
-    HitInstance ApplyDamageScaling(HitInstance hit)
-    {
-        hit.DamageDealt = (int)Math.Round(hit.DamageDealt * damageScale);
-        return hit;
-    }
+    // The hit as it lands: the stand-in scales no damage.
+    HitInstance ApplyDamageScaling(HitInstance hit) { return hit; }
 
     void Damage(int amount, bool nonLethal)
     {
@@ -53,6 +47,5 @@ public class HealthManager : MonoBehaviour
         if (isDead) return;
         isDead = true;
         hp = 0;
-        if (OnDeath != null) OnDeath();
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         // Calls a parameterless Unity message (Awake, Start, Update, ...) if the class has one.
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
@@ -45,11 +44,11 @@ namespace UnityEngine
             {
                 if (on == value) return;
                 on = value;
-                if (Awoken && gameObject.activeInHierarchy) Send(value ? "OnEnable" : "OnDisable");
+                if (Awoken) Send(value ? "OnEnable" : "OnDisable");
             }
         }
 
-        public bool isActiveAndEnabled => on && gameObject != null && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => on && gameObject != null;
         internal bool Awoken, Started;
     }
 
@@ -66,9 +65,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in Routines) c.Done = true; }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -80,12 +76,11 @@ namespace UnityEngine
 
         internal Coroutine(IEnumerator routine) { stack.Push(routine); }
 
-        // Advances when what it waits for is over: null waits a frame, WaitForSeconds scaled
-        // time, a nested IEnumerator or Coroutine its end.
+        // Advances when what it waits for is over: null waits a frame, a nested IEnumerator or
+        // Coroutine its end.
         internal void Step()
         {
             if (yieldedAt == Time.frameCount) return;
-            if (waitFor is WaitForSeconds w && Time.time < w.Until) return;
             if (waitFor is Coroutine inner && !inner.Done) return;
             waitFor = null;
             while (!Done && stack.Count > 0)
@@ -94,7 +89,6 @@ namespace UnityEngine
                 if (!top.MoveNext()) { stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { stack.Push(nested); continue; }
-                if (y is WaitForSeconds ws) ws.Until = Time.time + ws.Seconds;
                 waitFor = y;
                 yieldedAt = Time.frameCount;
                 return;
@@ -104,11 +98,4 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        internal float Until;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
 }

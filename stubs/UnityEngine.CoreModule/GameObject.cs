@@ -9,11 +9,8 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         private readonly List<Component> components = new List<Component>();
-        private bool self = true;
         // The scene of a root object; children take their root's.
         internal Scene OwnScene;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -26,23 +23,15 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public Scene scene => transform.root.gameObject.OwnScene;
-        public bool activeSelf => self;
-        public bool activeInHierarchy => self && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value)
-        {
-            self = value;
-            if (value) AwakeTree();
-        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        // The component's constructor runs, then Awake (and OnEnable) at once if the object is active.
+        // The component's constructor runs, then Awake (and OnEnable) at once.
         public Component AddComponent(Type componentType)
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
-            if (activeInHierarchy) Wake(c);
+            Wake(c);
             return c;
         }
 
@@ -51,8 +40,6 @@ namespace UnityEngine
             c.gameObject = this;
             components.Add(c);
         }
-
-        internal void Detach(Component c) => components.Remove(c);
 
         private static void Wake(Component c)
         {
@@ -66,8 +53,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-            => Tree().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
+        // Every object is active here (none is ever set inactive), so includeInactive changes nothing.
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree().SelectMany(g => g.components.OfType<T>()).ToArray();
 
         // This object and all below it, parents first.
         internal IEnumerable<GameObject> Tree()
@@ -80,13 +67,13 @@ namespace UnityEngine
         internal void AwakeTree()
         {
             foreach (GameObject g in Tree().ToArray())
-                if (g.activeInHierarchy) foreach (Component c in g.components.ToArray()) Wake(c);
+                foreach (Component c in g.components.ToArray()) Wake(c);
         }
 
         internal GameObject CloneTree(Transform parent)
         {
             Transform[] kids = transform.Children.ToArray();
-            var made = new GameObject(name) { self = self };
+            var made = new GameObject(name);
             made.transform.position = transform.position;
             made.transform.SetParent(parent);
             foreach (Component c in components)

@@ -38,15 +38,6 @@ namespace UnityEngine
         private static bool Gone(Object o) => (object)o == null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Gone(a) || Gone(b) ? Gone(a) && Gone(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Gone(o);
-
-        public static void Destroy(Object o)
-        {
-            if (Gone(o)) return;
-            if (o is GameObject go) { go.DestroyTree(); return; }
-            if (o is Component c && c.gameObject != null) c.gameObject.Detach(c);
-            o.Kill();
-        }
 
         internal Object Copy()
         {
@@ -92,15 +83,9 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
-        // Scene objects only (GameObjects and their components); inactive ones on request.
+        // Scene objects only (GameObjects and their components). Every object is active here (none
+        // is ever set inactive), so findObjectsInactive changes nothing.
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            bool all = findObjectsInactive == FindObjectsInactive.Include;
-            return Live.OfType<T>().Where(o =>
-            {
-                GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-                return go != null && (all || go.activeInHierarchy);
-            }).ToArray();
-        }
+            => Live.OfType<T>().Where(o => (o as GameObject ?? (o as Component)?.gameObject) != null).ToArray();
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the host (Unity): lookup over every live object, scene or not.
-using System;
 using System.Linq;
 
 namespace UnityEngine
@@ -7,6 +6,5 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live.Where(type.IsInstanceOfType).ToArray();
     }
 }

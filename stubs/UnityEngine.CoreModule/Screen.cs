@@ -1,16 +1,10 @@
-// Stand-in for the host (Unity): screen size (set by the host) and the cursor.
+// Stand-in for the host (Unity): screen size and the cursor.
 namespace UnityEngine
 {
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public enum CursorLockMode { None, Locked, Confined }

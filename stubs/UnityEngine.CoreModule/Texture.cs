@@ -34,7 +34,6 @@ namespace UnityEngine
         // A block of pixels, rows bottom to top.
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
             if (x < 0 || y < 0 || x + blockWidth > width || y + blockHeight > height) throw new ArgumentException("Texture rectangle is out of bounds");
             var colors = new Color[blockWidth * blockHeight];
             for (int row = 0; row < blockHeight; row++)
@@ -43,19 +42,16 @@ namespace UnityEngine
             return colors;
         }
 
-        public bool isReadable { get; private set; } = true;
+        public bool isReadable { get; } = true;
 
         // The pixels are already stored; there is no GPU copy to update.
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
 
     public sealed class Sprite : Object
     {
         private Sprite() { }
-        public Texture2D texture { get; private set; }
-        public Rect textureRect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, textureRect = rect };
+        public Texture2D texture { get; }
+        public Rect textureRect { get; }
     }
 }

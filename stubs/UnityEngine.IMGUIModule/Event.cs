@@ -1,7 +1,7 @@
 // Stand-in for the host (Unity): the GUI event being handled in OnGUI.
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseUp, KeyDown, Repaint, Layout, Used }
 
     public sealed class Event
     {

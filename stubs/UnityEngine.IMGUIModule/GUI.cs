@@ -51,13 +51,11 @@ namespace UnityEngine
             return e != null && Clip.Contains(e.ScreenMouse) && position.Contains(e.mousePosition);
         }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Gui.Record("label", position, text, null);
         public static void Box(Rect position, string text) => Box(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Gui.Record("box", position, text, null);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Gui.Record("box", position, content.text, null);
 
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content.text, style);
 
         // Pressed on MouseDown (left button) and true on the MouseUp that follows over it.
@@ -80,8 +78,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
 
         // A click focuses the field (a click elsewhere drops its focus); typed characters are
         // added up to maxLength, Backspace removes the last one.

@@ -7,7 +7,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font() { }
         // A font made by name stands for one the engine renders from a font file: dynamic.
         public Font(string name) { this.name = name; dynamic = true; }
         public bool dynamic { get; }

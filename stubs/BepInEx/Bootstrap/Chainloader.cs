@@ -21,7 +21,6 @@ namespace BepInEx.Bootstrap
         internal static PluginInfo InfoOf(Type type) => new PluginInfo
         {
             Metadata = MetadataOf(type),
-            Processes = type.GetCustomAttributes(typeof(BepInProcess), true).Cast<BepInProcess>().ToArray(),
             Dependencies = type.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToArray(),
             Location = type.Assembly.Location,
         };

@@ -15,8 +15,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -28,9 +26,7 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public ICollection<ConfigDefinition> Keys => entries.Keys;
-        public int Count => entries.Count;
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -1,5 +1,5 @@
-// Stand-in for the host (BepInEx 5): log sources and the listeners that receive their lines
-// (the console by default).
+// Stand-in for the host (BepInEx 5): log sources and the listeners that receive their lines (set by
+// the host).
 using System;
 using System.Collections.Generic;
 
@@ -10,15 +10,9 @@ namespace BepInEx.Logging
         void LogEvent(object sender, LogEventArgs eventArgs);
     }
 
-    public class ConsoleLogListener : ILogListener
-    {
-        public void LogEvent(object sender, LogEventArgs eventArgs) => Console.Out.WriteLine(eventArgs.ToString());
-        public void Dispose() { }
-    }
-
     public static class Logger
     {
-        public static List<ILogListener> Listeners { get; } = new List<ILogListener> { new ConsoleLogListener() };
+        public static List<ILogListener> Listeners { get; } = new List<ILogListener>();
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
     }
 }

@@ -4,14 +4,13 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         internal Scene(int handle, string name) { this.handle = handle; this.name = name; }
         public int handle { get; }
         public string name { get; }
-        public bool IsValid() => handle != 0;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public override bool Equals(object other) => other is Scene s && s.handle == handle;

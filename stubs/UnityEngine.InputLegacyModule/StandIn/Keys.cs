@@ -16,11 +16,8 @@ namespace UnityEngine.StandIn
             if (Input.Held.Add(key)) Input.Down.Add(key);
         }
 
-        /// <summary>Lets the key go; the next frame sees it go up.</summary>
-        public static void Release(KeyCode key)
-        {
-            if (Input.Held.Remove(key)) Input.Up.Add(key);
-        }
+        /// <summary>Lets the key go.</summary>
+        public static void Release(KeyCode key) => Input.Held.Remove(key);
 
         /// <summary>Presses the key for the next frame only (released as that frame ends).</summary>
         public static void Tap(KeyCode key)
@@ -35,7 +32,6 @@ namespace UnityEngine.StandIn
         private static void EndFrame()
         {
             Input.Down.Clear();
-            Input.Up.Clear();
             foreach (KeyCode k in tapped) Release(k);
             tapped.Clear();
         }
