@@ -5,9 +5,6 @@ namespace UnityEngine
     {
         public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
         public GUIStyle verticalScrollbarThumb { get; set; } = new GUIStyle { name = "verticalscrollbarthumb" };
     }
