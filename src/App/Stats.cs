@@ -23,6 +23,8 @@ public sealed class Stats
     private (long idle, long busy) _cpu;
     private (long down, long up, DateTime at) _net;
     private readonly Dictionary<string, PerformanceCounter> _engines = [];
+    // Kept, so WMI is connected once rather than every second.
+    private readonly ManagementObjectSearcher _zones = new(@"root\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
     private bool _noGpu, _noTemperature;
 
     /// <summary>Raised on the UI thread after each reading.</summary>
@@ -181,8 +183,8 @@ public sealed class Stats
         if (_noTemperature) return null;
         try
         {
-            using var search = new ManagementObjectSearcher(@"root\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
-            var tenths = search.Get().Cast<ManagementBaseObject>().Select(zone => Convert.ToDouble(zone["CurrentTemperature"])).ToList();
+            using var zones = _zones.Get();
+            var tenths = zones.Cast<ManagementBaseObject>().Select(zone => Convert.ToDouble(zone["CurrentTemperature"])).ToList();
             if (tenths.Count > 0) return tenths.Max() / 10 - 273.15;
         }
         catch (Exception e)
