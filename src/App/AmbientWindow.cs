@@ -925,24 +925,24 @@ public sealed class AmbientWindow : Window
             _inspector.Children.Add(Label(element == Element.Controls || element == Element.Shortcuts ? "Button size"
                 : element == Element.Progress ? "Thickness" : "Size"));
 
-            _inspector.Children.Add(Slide(range.Min, range.Max, item.Size, v => item.Size = v));
+            _inspector.Children.Add(Slide(range.Min, range.Max, item.Size, v => Layout[element].Size = v));
 
             if (ViewLayout.HasWidth(element))
             {
                 _inspector.Children.Add(Label("Width"));
-                _inspector.Children.Add(Slide(element == Element.Lyrics ? 160 : 60, 1200, item.Width, v => item.Width = v));
+                _inspector.Children.Add(Slide(element == Element.Lyrics ? 160 : 60, 1200, item.Width, v => Layout[element].Width = v));
             }
             if (element == Element.Lyrics)
             {
                 _inspector.Children.Add(Label("Height"));
-                _inspector.Children.Add(Slide(80, 900, item.Height, v => item.Height = v));
+                _inspector.Children.Add(Slide(80, 900, item.Height, v => Layout[element].Height = v));
                 _inspector.Children.Add(Label("Line spacing"));
-                _inspector.Children.Add(Slide(0, 40, item.Spacing, v => item.Spacing = v));
+                _inspector.Children.Add(Slide(0, 40, item.Spacing, v => Layout[element].Spacing = v));
             }
             if (element == Element.Artwork)
             {
                 _inspector.Children.Add(Label("Corners"));
-                _inspector.Children.Add(Slide(0, 0.5, item.Corner, v => item.Corner = v));
+                _inspector.Children.Add(Slide(0, 0.5, item.Corner, v => Layout[element].Corner = v));
             }
             if (element == Element.Date || element == Element.Title || element == Element.Artist || element == Element.Album || element == Element.Lyrics)
             {
@@ -954,10 +954,10 @@ public sealed class AmbientWindow : Window
                 align.SelectedIndex = (int)item.Align;
                 align.SelectionChanged += (_, _) =>
                 {
-                    if (align.SelectedItem is ComboBoxItem { Tag: Align v } && v != item.Align)
+                    if (align.SelectedItem is ComboBoxItem { Tag: Align v } && v != Layout[element].Align)
                     {
                         Remember();
-                        item.Align = v;
+                        Layout[element].Align = v;
                         Changed();
                     }
                 };
@@ -982,10 +982,10 @@ public sealed class AmbientWindow : Window
         back.SelectedIndex = (int)layout.Background;
         back.SelectionChanged += (_, _) =>
         {
-            if (back.SelectedItem is ComboBoxItem { Tag: Backdrop v } && v != layout.Background)
+            if (back.SelectedItem is ComboBoxItem { Tag: Backdrop v } && v != Layout.Background)
             {
                 Remember();
-                layout.Background = v;
+                Layout.Background = v;
                 Changed();
             }
         };
@@ -993,7 +993,7 @@ public sealed class AmbientWindow : Window
         if (layout.Background == Backdrop.Glass)
         {
             _inspector.Children.Add(Label("Card margin"));
-            _inspector.Children.Add(Slide(0, 60, layout.Margin, v => layout.Margin = v));
+            _inspector.Children.Add(Slide(0, 60, layout.Margin, v => Layout.Margin = v));
         }
 
         _inspector.Children.Add(Label("Shown", head: true));
@@ -1005,9 +1005,9 @@ public sealed class AmbientWindow : Window
                 Remember();
                 // An element that is missing from this layout is first copied from the view's
                 // standard layout, so that it can be switched on.
-                if (!layout.Items.ContainsKey(part)) layout.Items[part] = ViewLayout.Standard(_stage)[part].Clone();
-                layout.Items[part].Visible = box.IsChecked == true;
-                if (!layout.Items[part].Visible) _selected.Remove(part);
+                if (!Layout.Items.ContainsKey(part)) Layout.Items[part] = ViewLayout.Standard(_stage)[part].Clone();
+                Layout.Items[part].Visible = box.IsChecked == true;
+                if (!Layout.Items[part].Visible) _selected.Remove(part);
                 Changed();
             };
             _inspector.Children.Add(box);

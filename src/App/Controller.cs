@@ -310,8 +310,10 @@ public sealed class AppController(WPF.Application app)
     public async Task<string> InstallUpdate(UpdateRelease release)
     {
         var exe = Environment.ProcessPath;
-        // Self-replacement renames the running executable, so it needs a real .exe path.
-        if (exe == null || !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        // Self-replacement renames the running executable, so it needs a real .exe path, and not
+        // the dotnet host that runs the dll.
+        if (exe == null || !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+            || System.IO.Path.GetFileName(exe).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase))
             return "Encore cannot update itself when it was started this way.";
 
         var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Encore-update");

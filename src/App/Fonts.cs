@@ -117,9 +117,11 @@ public static class Fonts
             File.Copy(path, System.IO.Path.Combine(Folder, name), overwrite: true);
 
             var added = Imported().Except(before).ToList();
-            // The file is deleted only when the folder yielded no families before or after;
-            // re-importing a family already present gives an empty list but keeps the file.
-            if (added.Count == 0 && !before.Any())
+            // The file is deleted when it yields no named family of its own (a URI with no trailing
+            // separator names the one file); re-importing a family already present gives an empty
+            // list but keeps the file.
+            if (added.Count == 0 && !System.Windows.Media.Fonts.GetFontFamilies(new Uri(System.IO.Path.Combine(Folder, name)))
+                    .Any(face => face.FamilyNames.Values.Any(n => n.Length > 0)))
             {
                 File.Delete(System.IO.Path.Combine(Folder, name));
                 problem = "Windows could not read that file as a font.";

@@ -29,8 +29,10 @@ public static class Installer
     public static bool OfferInstall()
     {
         // Only a real .exe launched from somewhere other than the install folder is offered an
-        // install; the installed copy and a dll-hosted run skip straight to normal startup.
-        if (IsInstalledCopy || Environment.ProcessPath is not { } path || !path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) return false;
+        // install; the installed copy and a dll-hosted run (the process is dotnet.exe) skip straight
+        // to normal startup.
+        if (IsInstalledCopy || Environment.ProcessPath is not { } path || !path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+            || Path.GetFileName(path).Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase)) return false;
 
         var already = File.Exists(InstalledExe);
         var ask = MessageBox.Show(

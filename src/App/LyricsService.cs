@@ -167,6 +167,9 @@ public static class LyricsService
         // Removes bracketed or parenthesised "feat", "ft" or "with" credits, in any case, with or
         // without a trailing dot.
         t = Regex.Replace(t, @"\s*[\(\[](feat|ft|with)\.?[^\)\]]*[\)\]]", "", RegexOptions.IgnoreCase);
+        // A trailing parenthesised or bracketed remaster or edition note, such as "(2021 Remaster)"
+        // or "[Deluxe Edition]", goes too.
+        t = Regex.Replace(t, @"\s*[\(\[][^\)\]]*(remaster|edition)[^\)\]]*[\)\]]\s*$", "", RegexOptions.IgnoreCase);
         return t.Trim();
     }
 

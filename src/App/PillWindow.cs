@@ -855,6 +855,13 @@ public sealed class PillWindow : Window
         _open = false;   // the picker takes the foreground, which would close the pill
         bool ok = picker.ShowDialog() ?? false;
         _open = wasOpen;
+        // While the flag was clear the outside-click timer stopped itself and Watch may have hidden
+        // the window, so both are brought back.
+        if (_open)
+        {
+            Watch();
+            _outside.Start();
+        }
         // A path already present is not added twice.
         if (ok && !S.Pill.Shortcuts.Contains(picker.FileName))
         {

@@ -395,6 +395,9 @@ public sealed class PlayerModel
         if (isNewTrack)
         {
             Track = new TrackInfo { Id = id, Title = title, Artist = artist, Album = album };
+            // The last track's artwork and colours go, so a track with no artwork of its own shows none.
+            Artwork = null; ArtworkBlur = null;
+            Color1 = Color.FromRgb(92, 66, 122); Color2 = Color.FromRgb(46, 36, 71);
             changed = true;
             // Thumbnails often arrive after the title, so artwork is retried on up to five polls.
             _artworkRetries = 5;            // a few polls of trying

@@ -68,9 +68,12 @@ public sealed class Preset
 
     public string Export()
     {
-        // Serializes this instance in the envelope, so the file's Imported list is whatever this
-        // preset holds at the time.
-        var file = new PresetFile { Encore = "preset", Version = FileVersion, Preset = this };
+        // Serializes a copy in the envelope with the imported font list left behind, as the header
+        // says: those fonts are this machine's own.
+        var copy = (Preset)MemberwiseClone();
+        copy.Type = Type.Clone();
+        copy.Type.Imported = [];
+        var file = new PresetFile { Encore = "preset", Version = FileVersion, Preset = copy };
         return JsonSerializer.Serialize(file, Settings.Json);
     }
 

@@ -454,10 +454,10 @@ public static class WidgetViews
                     // means a widget that was closed meanwhile is not redrawn
                     // into a surface nobody can see any more.
                     bool alive = true;
-                    // A cached report is shown at once. The fresh fetch below then replaces it.
-                    ShowWeather(Weather.Cached(city));
-                    if (Weather.Cached(city) == null)
-                        panel.Children.Add(T("Loading…", 12, soft: true));
+                    // A cached report is shown at once, else the city and a loading line. The fresh
+                    // fetch below then replaces it.
+                    if (Weather.Cached(city) is { } cached) ShowWeather(cached);
+                    else { panel.Children.Add(T(city, 11, soft: true)); panel.Children.Add(T("Loading…", 12, soft: true)); }
 
                     async void UpdateWeather()
                     {

@@ -16,6 +16,7 @@ public class LyricsTests
     [Theory]
     [InlineData("Full Moon - Ear Eaters - Special Edition", "Full Moon")]
     [InlineData("Song (feat. Someone) [with Other]", "Song")]
+    [InlineData("The Killing Moon (2021 Remaster)", "The Killing Moon")]
     [InlineData("Song (Remix)", "Song (Remix)")]
     [InlineData(" - Dash First", "- Dash First")]
     public void TitlesAreCleanedForSearching(string title, string clean) => Assert.Equal(clean, LyricsService.CleanTitle(title));

@@ -17,7 +17,9 @@ public class PresetTests
         mine.Widgets.Add(new WidgetState { Kind = "clock", X = 40, W = 240, H = 120, Options = { ["zone"] = "UTC", ["path"] = @"C:\x.png" } });
         mine.Widgets.Add(new WidgetState { Kind = "no-such-kind" });
 
-        var imported = Preset.Import(Preset.Capture(mine, "  Mine  ", withWidgets: true).Export(), out string problem);
+        var export = Preset.Capture(mine, "  Mine  ", withWidgets: true).Export();
+        Assert.DoesNotContain("Inter.ttf", export);
+        var imported = Preset.Import(export, out string problem);
         Assert.Equal("", problem);
         var theirs = new Settings();
         theirs.Type.Imported.Add("Theirs.ttf");
