@@ -45,6 +45,8 @@ namespace Encore
         readonly bool[] practice;
         bool anyPractice;
         int index;
+        // The current boss's hits when its fight began, since a run that moves back fights a boss again.
+        int fightStart;
         bool finished;
         internal int TotalHits;
         internal int Index { get { return index; } }
@@ -110,6 +112,7 @@ namespace Encore
             if (finished || newIndex == index || newIndex < 0 || newIndex >= bossKeys.Length) return;
             RecordFight(won: true, died: false);
             index = newIndex;
+            fightStart = hits[index];
         }
 
         internal void Cleared()
@@ -153,9 +156,9 @@ namespace Encore
             if (key == null || practice[index]) return;
             var b = Stats.Boss(key);
             b.Fights++;
-            b.Hits += hits[index];
+            b.Hits += hits[index] - fightStart;
             if (won) b.Wins++;
-            if (won && hits[index] == 0) b.HitlessWins++;
+            if (won && hits[index] == fightStart) b.HitlessWins++;
             if (died) b.Deaths++;
         }
 

@@ -111,6 +111,12 @@ public class JobTests
         BossStats boss = Stats.FindBoss(Stats.BossKey("Moss Mother (Weave_03)", Tokens.Attuned, ""));
         Assert.Equal((1, 1, 1), (boss.Fights, boss.Wins, boss.HitlessWins));
         Assert.Equal(1, Stats.FindPreset("P5 · segment 1").Attempts);
+        // The second boss is hit, the run moves back and on to it again: its second fight is hitless.
+        Run("hit", "frames 2");
+        BossSequence.currentSequenceSceneIndex = 0;
+        Run("frames 2", "win", "frames 2", "win", "frames 2");
+        BossStats second = Stats.FindBoss(Stats.BossKey("Skull Tyrant", Tokens.Attuned, ""));
+        Assert.Equal((2, 2, 1, 1), (second.Fights, second.Wins, second.HitlessWins, second.Hits));
     }
 
     [Fact]
