@@ -31,6 +31,7 @@ public class JobTests
             Set(section, key, value);
         Run("key End", "click PRESETS", "key End");
         Loop.LoadScene(Host.StartRoom);
+        PlayerData.instance.health = PlayerData.instance.maxHealth;
         Run("frames 2");
         if (Directory.Exists(Path.GetDirectoryName(PresetStore.FilePath))) Directory.Delete(Path.GetDirectoryName(PresetStore.FilePath), true);
         PresetStore.Load();
