@@ -16,8 +16,8 @@ public static class Palette
         const int buckets = 12;
         var count = new int[buckets];
         var best = new (double H, double S, double V, double Score)?[buckets];
-        (double H, double S, double V) darkest = (0, 0, 0);
-        double darkestV = -1;
+        (double H, double S, double V) brightest = (0, 0, 0);
+        double brightestV = -1;
 
         // Pixels are read four bytes at a time in B, G, R, A order; a trailing partial pixel is
         // ignored, and an empty buffer leaves every bucket empty and falls through to the muted
@@ -25,9 +25,9 @@ public static class Palette
         for (int i = 0; i + 3 < bgra.Length; i += 4)
         {
             ToHsv(bgra[i + 2], bgra[i + 1], bgra[i], out double h, out double s, out double v);
-            // Despite its name, this tracks the pixel with the highest value, so the muted
-            // fallback takes the hue of the brightest pixel.
-            if (v > darkestV) { darkestV = v; darkest = (h, s, v); }
+            // This tracks the pixel with the highest value, so the muted fallback takes the hue of
+            // the brightest pixel.
+            if (v > brightestV) { brightestV = v; brightest = (h, s, v); }
             if (s <= 0.18 || v <= 0.18) continue;
 
             // Saturation does most of the work. Value gates very dark pixels and keeps a bright muddy brown
@@ -54,8 +54,8 @@ public static class Palette
         {
             // Black, white and gray cover is correctly muted. Keep the hue of the brightest pixel with
             // little saturation, so monochrome cover gets a monochrome backdrop.
-            double s = Math.Min(darkest.S, 0.12);
-            return new[] { FromHsv(darkest.H, s, 0.42), FromHsv(darkest.H, s, 0.20) };
+            double s = Math.Min(brightest.S, 0.12);
+            return new[] { FromHsv(brightest.H, s, 0.42), FromHsv(brightest.H, s, 0.20) };
         }
 
         var first = ranked[0];
