@@ -286,7 +286,7 @@ public sealed class ViewLayout
         var Clock = new Item
             {
                 Visible = stage == Stage.Player,
-                X = 0.5, Y = 210d / 1080, Size = 132, Align = Align.Center
+                X = 0.5, Y = 210 / AreaH, Size = 132, Align = Align.Center
             };
         var Date = new Item
             {
