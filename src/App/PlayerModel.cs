@@ -467,7 +467,7 @@ public sealed class PlayerModel
             if (_session == null) return;
             seconds = Math.Max(0, seconds);
             // The position is given in 100 ns ticks, so 1.5 s becomes 15,000,000.
-            if (await _session.TryChangePlaybackPositionAsync((long)(seconds * 10_000_000)))
+            if (await _session.TryChangePlaybackPositionAsync((long)(seconds * TimeSpan.TicksPerSecond)))
             {
                 // The local base is moved only when the source accepted the seek.
                 _basePosition = seconds;
