@@ -115,7 +115,7 @@ public static class Installer
 
         // The flag is true when the user chose Yes to delete data; No is the default button, and
         // with no settings folder the question is skipped.
-        var keepData = Directory.Exists(Settings.Folder) && MessageBox.Show(
+        var deleteData = Directory.Exists(Settings.Folder) && MessageBox.Show(
             "Also delete your Encore settings, widgets, notes and reminders?\n\nChoose No to keep them, for example if you plan to install Encore again.\n\n" + Settings.Folder,
             "Uninstall Encore", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
 
@@ -137,7 +137,7 @@ public static class Installer
         try { if (File.Exists(Shortcut)) File.Delete(Shortcut); }
         catch (Exception ex) { Log.Write("uninstall shortcut", ex); }
 
-        if (keepData)
+        if (deleteData)
         {
             try { Directory.Delete(Settings.Folder, recursive: true); }
             catch (Exception ex) { Log.Write("uninstall data", ex); }
@@ -160,7 +160,7 @@ public static class Installer
             catch (Exception ex) { Log.Write("uninstall folder", ex); }
         }
 
-        MessageBox.Show(keepData ? "Encore has been removed, with your settings."
+        MessageBox.Show(deleteData ? "Encore has been removed, with your settings."
             : $"Encore has been removed. Your settings are kept in {Settings.Folder}.", "Encore",
             MessageBoxButton.OK, MessageBoxImage.Information);
     }
