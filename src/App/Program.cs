@@ -22,10 +22,10 @@ internal static class Program
 
         // A build started from a bin folder, with --portable, or restarted by an update (--updated)
         // counts as running in place and is never offered the installer.
-        var running = args.Contains("--portable", StringComparer.OrdinalIgnoreCase)
+        var inPlace = args.Contains("--portable", StringComparer.OrdinalIgnoreCase)
                    || args.Contains("--updated", StringComparer.OrdinalIgnoreCase)
                    || (Environment.ProcessPath ?? "").Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-        if (!running && Installer.OfferInstall())
+        if (!inPlace && Installer.OfferInstall())
             return;
 
         // Only the first process gets ownership of the named mutex. The using keeps it held until
