@@ -718,7 +718,7 @@ public static class WidgetViews
             case "music":
                 {
                     var model = app.Model;
-                    var grid = new DockPanel();
+                    var dock = new DockPanel();
 
                     var art = new Border
                     {
@@ -729,7 +729,7 @@ public static class WidgetViews
                         Background = model.Artwork != null ? new ImageBrush(model.Artwork) { Stretch = Stretch.UniformToFill } : Theme.FaintBrush
                     };
                     DockPanel.SetDock(art, Dock.Left);
-                    grid.Children.Add(art);
+                    dock.Children.Add(art);
 
                     var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                     var track = model.Track;
@@ -750,9 +750,9 @@ public static class WidgetViews
                         info.Children.Add(T("Nothing is playing", 13, bold: true));
                         info.Children.Add(T("Play something in a music app or your browser.", 11, soft: true));
                     }
-                    grid.Children.Add(info);
+                    dock.Children.Add(info);
 
-                    view.Content = grid;
+                    view.Content = dock;
                     break;
                 }
 
