@@ -103,8 +103,8 @@ public sealed class AmbientWindow : Window
 
         // Everything is laid out on a fixed 1920×1080 canvas, and the Viewbox scales it to the
         // screen. All positions and sizes are in these units.
-        _canvas = new Canvas { Width = 1920, Height = 1080, ClipToBounds = true };
-        _marks = new Canvas { Width = 1920, Height = 1080, IsHitTestVisible = false };
+        _canvas = new Canvas { Width = ViewLayout.AreaW, Height = ViewLayout.AreaH, ClipToBounds = true };
+        _marks = new Canvas { Width = ViewLayout.AreaW, Height = ViewLayout.AreaH, IsHitTestVisible = false };
         var holder = new Grid();
         holder.Children.Add(_canvas);
         holder.Children.Add(_marks);
@@ -206,7 +206,7 @@ public sealed class AmbientWindow : Window
                     {
                         Stretch = Stretch.Fill,
                         ViewportUnits = BrushMappingMode.Absolute,
-                        Viewport = new Rect(-card.X, -card.Y, 1920, 1080),
+                        Viewport = new Rect(-card.X, -card.Y, ViewLayout.AreaW, ViewLayout.AreaH),
                     },
                 });
             }
@@ -340,7 +340,7 @@ public sealed class AmbientWindow : Window
                 Stretch = Stretch.UniformToFill,
                 Width = 640 + radius * 2,
                 Height = 360 + radius * 2,
-                Effect = new BlurEffect { Radius = radius * 640 / 1920.0 * 2.4, KernelType = KernelType.Gaussian },
+                Effect = new BlurEffect { Radius = radius * 640 / ViewLayout.AreaW * 2.4, KernelType = KernelType.Gaussian },
             };
             var stage = new Canvas { Width = 640, Height = 360, ClipToBounds = true };
             Canvas.SetLeft(image, -radius);
@@ -1305,9 +1305,9 @@ public sealed class AmbientWindow : Window
         var lines = new SolidColorBrush(Color.FromRgb(255, 214, 10));
         // Snap guides always run across the whole 1920×1080 canvas.
         foreach (var x in _linesV)
-            _marks.Children.Add(new Line { X1 = x, X2 = x, Y1 = 0, Y2 = 1080, Stroke = lines, StrokeThickness = 1.5 });
+            _marks.Children.Add(new Line { X1 = x, X2 = x, Y1 = 0, Y2 = ViewLayout.AreaH, Stroke = lines, StrokeThickness = 1.5 });
         foreach (var y in _linesH)
-            _marks.Children.Add(new Line { X1 = 0, X2 = 1920, Y1 = y, Y2 = y, Stroke = lines, StrokeThickness = 1.5 });
+            _marks.Children.Add(new Line { X1 = 0, X2 = ViewLayout.AreaW, Y1 = y, Y2 = y, Stroke = lines, StrokeThickness = 1.5 });
 
         if (_marqueeBox != null) _marks.Children.Add(_marqueeBox);
     }
