@@ -299,7 +299,7 @@ namespace Encore
             // value.
             int required;
             if (!int.TryParse(randomEdit, out required)) required = PresetStore.Data.RandomCount;
-            required = Mathf.Clamp(required, 1, 60);
+            required = Mathf.Clamp(required, PresetStore.RandomMin, PresetStore.RandomMax);
             randomEdit = Digits(required);
 
             string pool = PresetStore.Data.RandomPool;
@@ -1046,7 +1046,7 @@ namespace Encore
         {
             ChanceSpec spec = SummonData.Chance(e.Boss);
             int call = SummonData.GetCall(e);
-            bool custom = call != -1;
+            bool custom = call != SummonData.Vanilla;
             // -1 means "as in game". Stepping back to the game's own value stores -1 again.
             int value = custom ? call : spec.CallVanilla;
             GUI.Label(new Rect(nameX, y, Px(ChAsIsX), h), L.T("Шанс: ", "Chance: ") + spec.CallName.ToLower(), Theme.EntryTextDim);
@@ -1054,14 +1054,14 @@ namespace Encore
             if (GUI.Button(new Rect(nameX + Px(ChAsIsX), btnY, Px(ChAsIsW), btnH), Theme.Caps(L.T("Как в игре", "As in game")),
                 custom ? Theme.Tab : Theme.TabActive) && custom)
             {
-                PresetStore.SetCallChance(e, -1);
+                PresetStore.SetCallChance(e, SummonData.Vanilla);
                 status = Runner.Display(e.Boss) + ": " + L.T("шанс как в игре", "chance as in the game") + ".";
             }
             float x = buttonsX;
             int next = Stepper(ref x, y, h, btnY, btnH, "", value, 0, spec.CallMax);
             if (next != value)
             {
-                PresetStore.SetCallChance(e, next == spec.CallVanilla ? -1 : next);
+                PresetStore.SetCallChance(e, next == spec.CallVanilla ? SummonData.Vanilla : next);
                 status = Runner.Display(e.Boss) + ": " + spec.CallName.ToLower() + " " + next + "%.";
             }
             x += Px(ChGroupGap);
@@ -1093,7 +1093,7 @@ namespace Encore
                 if (!int.TryParse(digits, out value)) value = 0;
                 // The field takes at most 4 characters and the value is clamped to 0..9999. For
                 // example "12x" stores 12, and "0" stores 0 while the field keeps "0".
-                value = Mathf.Clamp(value, 0, 9999);
+                value = Mathf.Clamp(value, 0, PhaseLock.HpMax);
                 hpEdit[e] = value > 0 ? Digits(value) : digits.Length > 0 ? "0" : "";
                 PresetStore.SetHp(e, value);
                 // The status reports the value read back from the store after SetHp.
@@ -1142,7 +1142,7 @@ namespace Encore
             {
                 // Holds typed text for up to three summon kinds, so HpKinds must not return more
                 // than three.
-                edits = new string[3];
+                edits = new string[SummonData.HpSlots];
                 shpEdit[e] = edits;
             }
             for (int i = 0; i < kinds.Length; i++)
@@ -1257,16 +1257,16 @@ namespace Encore
                 int choices = kinds[i].Top + 2;
                 for (int j = 0; j < choices; j++)
                 {
-                    int choice = j == 0 ? -1 : kinds[i].Top - (j - 1);
-                    float w = Px(choice == -1 ? SumVanillaW : choice == 0 ? SumOffW : SumNumW);
-                    string text = choice == -1 ? L.T("Как в игре", "As in game") : SummonData.LimitText(choice);
+                    int choice = j == 0 ? SummonData.Vanilla : kinds[i].Top - (j - 1);
+                    float w = Px(choice == SummonData.Vanilla ? SumVanillaW : choice == 0 ? SumOffW : SumNumW);
+                    string text = choice == SummonData.Vanilla ? L.T("Как в игре", "As in game") : SummonData.LimitText(choice);
                     // Clicking the limit already chosen is drawn but ignored, because the check
                     // comes after GUI.Button.
                     if (GUI.Button(new Rect(x, btnY, w, btnH), Theme.Caps(text), choice == limit ? Theme.TabActive : Theme.Tab) && choice != limit)
                     {
                         PresetStore.SetSummon(e, i, choice);
                         status = Runner.Display(e.Boss) + ": " + kinds[i].Name + " — "
-                            + (choice == -1 ? L.T("как в игре", "as in the game") : SummonData.LimitText(choice)) + ".";
+                            + (choice == SummonData.Vanilla ? L.T("как в игре", "as in the game") : SummonData.LimitText(choice)) + ".";
                     }
                     x += w + gap;
                 }
@@ -1540,7 +1540,7 @@ namespace Encore
         private void DrawBindings(bool can)
         {
             float[] xs = { 850f, 972f, 1102f, 1232f };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < BuildMath.Bindings; i++)
             {
                 bool on = Build.Binding(i);
                 Texture2D icon = Icons.Get(Icons.BindingKey(i, on));
@@ -1842,7 +1842,7 @@ namespace Encore
                 case KindBinding:
                     // Indexes are checked against current lists because the hovered tile may come
                     // from a list that has since shrunk.
-                    if (selIndex >= 0 && selIndex < 4)
+                    if (selIndex >= 0 && selIndex < BuildMath.Bindings)
                     {
                         int binding = selIndex;
                         string key = Plugin.BindKeyName(binding);
@@ -1863,7 +1863,7 @@ namespace Encore
                     }
                     break;
                 case KindGear:
-                    if (selIndex >= 0 && selIndex < 6)
+                    if (selIndex >= 0 && selIndex < BuildMath.GearCount)
                     {
                         title = Build.GearName(selIndex);
                         text = L.T("Сейчас: ", "Now: ") + Build.Gear(selIndex) + " (" + BuildMath.GearMin(selIndex) + "–"
@@ -2074,7 +2074,7 @@ namespace Encore
             if (GUI.Button(minus, "-", Theme.Ghost)) ChangeSpeed(SpeedMath.Nudge(speed, -1, shift));
             string text = L.T("Скорость: ", "Speed: ") + speed + "%" + (GameSpeed.Broken ? L.T(" (не работает)", " (not working)") : "");
             if (GUI.Button(label, Theme.Caps(text), SpeedMath.IsChallenge(speed) && !GameSpeed.Broken ? Theme.Danger : Theme.Ghost))
-                ChangeSpeed(100);
+                ChangeSpeed(SpeedMath.Normal);
             if (GUI.Button(plus, "+", Theme.Ghost)) ChangeSpeed(SpeedMath.Nudge(speed, 1, shift));
         }
 
@@ -2235,7 +2235,7 @@ namespace Encore
             bool enter = EnterIn(SeedField);
             GUI.SetNextControlName(SeedField);
             Rect field = R(102f, y, 170f, ButtonH);
-            string typed = GUI.TextField(field, seedEdit, 24, Theme.Field);
+            string typed = GUI.TextField(field, seedEdit, Seed.MaxLength, Theme.Field);
             if (typed != seedEdit)
             {
                 seedEdit = typed;
@@ -2456,10 +2456,10 @@ namespace Encore
 
             Rect modeRect = R(1246f, footY, HitlessW, Foot);
             int mode = Plugin.RestartModeNow;
-            string modeText = mode == 2 ? L.T("Режим: без урона", "Mode: hitless")
-                : mode == 1 ? L.T("Режим: рестарт при смерти", "Mode: restart on death")
+            string modeText = mode == RestartMode.Hitless ? L.T("Режим: без урона", "Mode: hitless")
+                : mode == RestartMode.OnDeath ? L.T("Режим: рестарт при смерти", "Mode: restart on death")
                 : L.T("Режим: обычный", "Mode: normal");
-            if (GUI.Button(modeRect, Theme.Caps(modeText), mode == 2 ? Theme.Danger : Theme.Ghost)) CycleMode();
+            if (GUI.Button(modeRect, Theme.Caps(modeText), mode == RestartMode.Hitless ? Theme.Danger : Theme.Ghost)) CycleMode();
 
             float x = closeRect.xMax + Px(24f);
             if (Runner.Active || Retry.Pending)
@@ -2548,9 +2548,9 @@ namespace Encore
         {
             Plugin.RestartModeNow = RestartMode.Next(Plugin.RestartModeNow);
             int mode = Plugin.RestartModeNow;
-            status = mode == 2
+            status = mode == RestartMode.Hitless
                 ? L.T("Без урона: получил удар — сегмент начнётся заново.", "Hitless: any hit restarts the segment.")
-                : mode == 1
+                : mode == RestartMode.OnDeath
                     ? L.T("Рестарт при смерти: удары не мешают, а после смерти сегмент начнётся заново.",
                         "Restart on death: hits do not matter, the segment restarts after Hornet dies.")
                     : "";
@@ -2822,7 +2822,7 @@ namespace Encore
         /// Starts on the first binding, so the info pane has something to describe before anything
         /// is hovered.
         /// </summary>
-        private int selKind = 1;
+        private int selKind = KindBinding;
         private int pickSlot = -1;
         private string pickCrest = "";
         private List<ToolItem> pickList = new List<ToolItem>();
