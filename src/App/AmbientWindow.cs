@@ -492,7 +492,7 @@ public sealed class AmbientWindow : Window
             {
                 var grid = new Grid { VerticalAlignment = VerticalAlignment.Center };
                 var thickness = item.Size;
-                var track1 = new Border
+                var groove = new Border
                 {
                     Height = thickness,
                     CornerRadius = new CornerRadius(thickness / 2),
@@ -516,7 +516,7 @@ public sealed class AmbientWindow : Window
                         : placeholders ? frame.W * 0.35 : 0;
                 }
                 Fill();
-                grid.Children.Add(track1);
+                grid.Children.Add(groove);
                 grid.Children.Add(fill);
                 _live.Add(Fill);
                 if (!_editing)
@@ -691,17 +691,17 @@ public sealed class AmbientWindow : Window
                 break;
             }
             case LyricsKind.Loading:
-                Words2("\uE895", "Looking for the lyrics…");
+                Notice("\uE895", "Looking for the lyrics…");
                 break;
             case LyricsKind.Instrumental:
-                Words2("\uEC4F", "This one is instrumental.");
+                Notice("\uEC4F", "This one is instrumental.");
                 break;
             default:
-                Words2("\uE8F2", Model.Track == null ? "Lyrics appear here while music plays." : "No lyrics were found for this song.");
+                Notice("\uE8F2", Model.Track == null ? "Lyrics appear here while music plays." : "No lyrics were found for this song.");
                 break;
         }
 
-        void Words2(string glyph, string words)
+        void Notice(string glyph, string words)
         {
             holder.Children.Clear();
             var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = horizontal };
@@ -753,7 +753,7 @@ public sealed class AmbientWindow : Window
 
     private Border Bar(UIElement content, HorizontalAlignment h, VerticalAlignment v, Thickness margin)
     {
-        var bar = new Border
+        return new Border
         {
             Child = content,
             HorizontalAlignment = h,
@@ -765,7 +765,6 @@ public sealed class AmbientWindow : Window
             BorderThickness = new Thickness(1),
             BorderBrush = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255)),
         };
-        return bar;
     }
 
     private static Button Plain(string text, Action action, string? tip = null)
@@ -1266,20 +1265,19 @@ public sealed class AmbientWindow : Window
         foreach (var element in ViewLayout.All.Where(e => layout[e].Visible))
         {
             var frame = layout.Frame(element).Inset(-3);
-            var r = frame;
             var selected = _selected.Contains(element);
             var outline = new Rectangle
             {
-                Width = r.W,
-                Height = r.H,
+                Width = frame.W,
+                Height = frame.H,
                 RadiusX = 4,
                 RadiusY = 4,
                 StrokeThickness = selected ? 2 : 1,
                 Stroke = selected ? accent : new SolidColorBrush(Color.FromArgb(70, 255, 255, 255)),
                 StrokeDashArray = selected ? null : [3, 3],
             };
-            Canvas.SetLeft(outline, r.X);
-            Canvas.SetTop(outline, r.Y);
+            Canvas.SetLeft(outline, frame.X);
+            Canvas.SetTop(outline, frame.Y);
             _marks.Children.Add(outline);
         }
 
