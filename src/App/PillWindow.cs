@@ -609,7 +609,7 @@ public sealed class PillWindow : Window
         Border fill;
         Grid line;
         line = new Grid { Height = 16, Background = Brushes.Transparent, Cursor = Cursors.Hand };
-        var track2 = new Border
+        var groove = new Border
         {
             Height = 5,
             CornerRadius = new CornerRadius(2.5),
@@ -624,7 +624,7 @@ public sealed class PillWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center
         };
-        line.Children.Add(track2);
+        line.Children.Add(groove);
         line.Children.Add(fill);
         TextBlock gone = Words("0:00", 11, soft: true);
         TextBlock left = Words("", 11, soft: true);
@@ -659,9 +659,9 @@ public sealed class PillWindow : Window
 
         System.Windows.Shapes.Path G(Geometry g, double size)
         {
-            System.Windows.Shapes.Path p2 = Icons.Create(g, size, true);
-            p2.Fill = Ink;
-            return p2;
+            System.Windows.Shapes.Path icon = Icons.Create(g, size, true);
+            icon.Fill = Ink;
+            return icon;
         }
 
         var seek = new StackPanel();
