@@ -681,7 +681,7 @@ namespace Encore
                     ++tries;
                     if (tries > 20) 
                         built = true;
-                    else if (Jurors(Pm, (string)null).Count >= CrowVanillaPool)
+                    else if (Jurors(Pm, null).Count >= CrowVanillaPool)
                     {
                         built = true;
                         int existing = 0;
@@ -699,7 +699,6 @@ namespace Encore
                         // Tinies, Dagger.
                         int need = want - existing;
                         List<string> alive = new List<string>();
-                        int[] order = null;
                         string[] kinds = CrowCloneOrder;
                         for (int i = 0; i < kinds.Length; ++i)
                         {
@@ -731,7 +730,7 @@ namespace Encore
                                 Plugin.Log.LogWarning("Отец раков: копия ворона (" + pick + ") не создалась: " + e.Message);
                             }
                         }
-                        Plugin.Log.LogInfo("Отец раков: воронов в пуле " + Jurors(Pm, (string)null).Count
+                        Plugin.Log.LogInfo("Отец раков: воронов в пуле " + Jurors(Pm, null).Count
                             + " (допустимых видов было " + existing + "), копий добавлено " + clones.Count
                             + (Cap != -1 ? ", живых одновременно не больше " + SummonData.LimitText(Cap) : "")
                             + (Pair ? ", единственный вид зовётся по два" : "") + ".");
@@ -742,7 +741,7 @@ namespace Encore
                 // is why the action is placed ahead of the «Summons Active» compare: the compare
                 // then sees the live count.
                 FsmInt count = Pm.FsmVariables.FindFsmInt("Summons Active");
-                List<PlayMakerFSM> all = Jurors(Pm, (string)null);
+                List<PlayMakerFSM> all = Jurors(Pm, null);
                 if (count != null && all.Count >= CrowVanillaPool)
                 {
                     int active = 0;
