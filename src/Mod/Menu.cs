@@ -303,8 +303,8 @@ namespace Encore
             randomEdit = Digits(required);
 
             string pool = PresetStore.Data.RandomPool;
-            var catalogue = Pool.Build(pool, catalog);
-            if (catalogue.Count == 0)
+            var candidates = Pool.Build(pool, catalog);
+            if (candidates.Count == 0)
             {
                 status = catalog.Count == 0
                     ? L.T("Список боссов GoP пуст — собирать не из чего", "The GoP boss list is empty, nothing to pick from")
@@ -322,7 +322,7 @@ namespace Encore
 
             // The same seed text, pool and count give the same Rng and so the same pick.
             var rng = new Rng(Seed.Hash(seedText));
-            var chosen = Randomizer.Pick(catalogue, required, rng);
+            var chosen = Randomizer.Pick(candidates, required, rng);
             var preset = PresetStore.SetRandom(chosen, Plugin.RandomBenchEvery, Plugin.RandomHideOrder,
                 pool, seedText, typed);
             scrollEntries = Vector2.zero;
@@ -679,11 +679,10 @@ namespace Encore
             float content = 0f;
             foreach (string boss in roster)
             {
-                Entry proxy;
                 // listed is true only for bosses in byBoss, which all got a proxy in the loop
                 // above. This sum has to match the heights the drawing loop below adds, or the
                 // scroll range is wrong.
-                bool listed = byBoss.ContainsKey(boss) && proxies.TryGetValue(boss, out proxy);
+                bool listed = byBoss.ContainsKey(boss) && proxies.ContainsKey(boss);
                 content += lay.rowH;
                 if (listed && !folded.Contains(proxies[boss]))
                     content += ExtraHeight(proxies[boss], lay.sumH, lay.hpH);
