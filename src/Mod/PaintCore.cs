@@ -245,8 +245,8 @@ internal static class PaintCore
         float lr = radius + length;               // a negative length points the spike inward
         // The tip leans six degrees off the root's angle, to opposite sides for outward and inward
         // spikes.
-        float sign = length > 0 ? 6f : -6f;
-        float px = cx + lr * Cos(deg + sign), py = cy + lr * Sin(deg + sign);
+        float lean = length > 0 ? 6f : -6f;
+        float px = cx + lr * Cos(deg + lean), py = cy + lr * Sin(deg + lean);
         // Each point is x, y and half width, so the spike narrows from width at its root to almost
         // nothing.
         return new[] { rx, ry, width, px, py, .08f };
