@@ -343,8 +343,8 @@ namespace Encore
             // Worked numbers: a pool of 6 with a cap of 2 gives 5, and a cap of 0 gives 7 (one
             // more than the pool). Anything below 1 is raised to 1, for example a cap above the
             // pool size when no copies could be made.
-            int n2 = cap == 0 ? size + 1 : size - cap + 1;
-            if (n2 < 1) n2 = 1;
+            int remainingMax = cap == 0 ? size + 1 : size - cap + 1;
+            if (remainingMax < 1) remainingMax = 1;
 
             int fixedAll = 0;
             foreach (FsmState st in f.FsmStates)
@@ -357,7 +357,7 @@ namespace Encore
                     if (set != null && set.intVariable != null && set.intVariable.Name == "Enemy Remaining Max"
                         && set.intValue != null)
                     {
-                        set.intValue.Value = n2;
+                        set.intValue.Value = remainingMax;
                         fixedAll++;
                     }
                 }
@@ -367,7 +367,7 @@ namespace Encore
             FsmInt remaining = f.FsmVariables.FindFsmInt("Enemy Remaining Max");
             if (remaining != null)
             {
-                remaining.Value = n2;
+                remaining.Value = remainingMax;
                 fixedAll++;
             }
 
@@ -388,7 +388,7 @@ namespace Encore
             }
 
             Plugin.Log.LogInfo("Босс " + boss + ": врагов одновременно не больше " + SummonData.LimitText(cap)
-                + " (пул " + size + (added > 0 ? ", копий " + added : "") + ", «Enemy Remaining Max» = " + n2
+                + " (пул " + size + (added > 0 ? ", копий " + added : "") + ", «Enemy Remaining Max» = " + remainingMax
                 + " (" + fixedAll + "), «Summon Cages» заменено: " + muted
                 + ", призыв «один или два» поставлен: " + shares + ").");
             if (remaining == null)
@@ -401,12 +401,12 @@ namespace Encore
             FsmState call = f.Fsm.GetState(state);
             if (call == null)
                 return 0;
-            BeastCall call2 = new BeastCall();
-            call2.Pool = pool;
-            call2.Size = size;
-            call2.Cap = cap;
+            BeastCall beastCall = new BeastCall();
+            beastCall.Pool = pool;
+            beastCall.Size = size;
+            beastCall.Cap = cap;
             // This replaces every action in the state, not just the summon.
-            call.Actions = new FsmStateAction[] { call2 };
+            call.Actions = new FsmStateAction[] { beastCall };
             return 1;
         }
 
@@ -518,11 +518,11 @@ namespace Encore
         }
 
         // Снимает ограничения на повторы выбора.
-        private static void Unlock(FsmInt[] limits99)
+        private static void Unlock(FsmInt[] caps)
         {
-            if (limits99 == null)
+            if (caps == null)
                 return;
-            foreach (FsmInt l in limits99)
+            foreach (FsmInt l in caps)
             {
                 if (l != null)
                     l.Value = 99;
@@ -802,11 +802,11 @@ namespace Encore
                 FsmInt count = Pm.FsmVariables.FindFsmInt("Summons Active");
                 if (count == null) 
                     return;
-                // `uncapped` is true exactly when Cap is not -1. Then room is Cap minus the
+                // `capped` is true exactly when Cap is not -1. Then room is Cap minus the
                 // current count, and otherwise it is unbounded. A count above Cap makes room
                 // negative, and nothing is called.
-                bool uncapped = !(Cap == -1);
-                int room = uncapped ? Cap - count.Value : int.MaxValue;
+                bool capped = !(Cap == -1);
+                int room = capped ? Cap - count.Value : int.MaxValue;
                 int kind = PickKind();
                 int want = Summons.CrowPerCall[kind];
                 if (Pair && want < 2) 
@@ -821,7 +821,7 @@ namespace Encore
                 List<PlayMakerFSM> alt = new List<PlayMakerFSM>();
                 // Ready crows of other allowed kinds are used as a fallback only when a cap is
                 // set.
-                if (uncapped)
+                if (capped)
                 {
                     for (int k = 0; k < CrowKinds.Length; k++)
                     {
@@ -848,7 +848,7 @@ namespace Encore
                 // add. CrowPrepare recounts on the next «Call?».
                 count.Value += called.Count;
                 Plugin.Log.LogInfo("Отец раков: тип «" + CrowKinds[kind] + "», позвано " + called.Count + " из " + add
-                    + " [" + string.Join(", ", called.ToArray()) + "], живых " + count.Value + (uncapped ? " из " + SummonData.LimitText(Cap) : "") + ".");
+                    + " [" + string.Join(", ", called.ToArray()) + "], живых " + count.Value + (capped ? " из " + SummonData.LimitText(Cap) : "") + ".");
             }
         }
 
@@ -875,19 +875,19 @@ namespace Encore
             bool pair = false;
             if (pct != null)
             {
-                int max = -1;
-                int more = 0;
+                int lastShared = -1;
+                int shared = 0;
                 for (int k = 0; k < pct.Length; k++)
                 {
                     if (pct[k] > 0) 
                     { 
-                        more++; 
-                        max = k; 
+                        shared++; 
+                        lastShared = k; 
                     }
                 }
                 // Pair is set when exactly one kind has a share above 0 and that kind calls only
                 // one per call (Pin Wielder or Dagger). That kind is then called two at a time.
-                pair = more == 1 && CrowPerCall[max] < 2;
+                pair = shared == 1 && CrowPerCall[lastShared] < 2;
             }
             // With no cap and no kind shares, only the call chance above applies.
             if (limits[0] == -1 && pct == null) 
