@@ -14,7 +14,7 @@ namespace Encore
 
         private static bool armed;
         private static string scene;
-        private static int floor = 50;
+        private static int floor = ImmortalMath.BossFloor;
         private static int[] summonHp;
         private static int logged;
         private static bool failed;
@@ -60,7 +60,7 @@ namespace Encore
         {
             armed = false;
             scene = null;
-            floor = 50;
+            floor = ImmortalMath.BossFloor;
             summonHp = null;
             logged = 0;
             verdicts.Clear();
