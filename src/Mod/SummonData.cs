@@ -253,7 +253,7 @@ namespace Encore
             int sum = 0;
             // All three stored slots are checked, not just Types. A leftover value in an unused
             // slot makes the whole entry invalid.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < TypeSlots; i++)
             {
                 int v = StoredType(e, i);
                 if (i >= s.Types) { if (v != 0) return null; continue; }
@@ -369,12 +369,12 @@ namespace Encore
         internal static int[] ChanceValues(Entry e)
         {
             // Types come from TypesOrNull, so slots 1 to 3 are either all set or all -1.
-            var r = new int[4];
-            for (int i = 0; i < 4; i++) r[i] = Vanilla;
+            var r = new int[ChanceSlots];
+            for (int i = 0; i < ChanceSlots; i++) r[i] = Vanilla;
             if (e == null || e.IsRest) return r;
             r[0] = GetCall(e);
             var t = TypesOrNull(e);
-            if (t != null) for (int i = 0; i < t.Length && i < 3; i++) r[1 + i] = t[i];
+            if (t != null) for (int i = 0; i < t.Length && i < TypeSlots; i++) r[1 + i] = t[i];
             return r;
         }
 
@@ -388,7 +388,7 @@ namespace Encore
         internal static string DescribeChance(string boss, int[] values)
         {
             var s = Chance(boss);
-            if (s == null || values == null || values.Length < 4) return "";
+            if (s == null || values == null || values.Length < ChanceSlots) return "";
             var p = new List<string>();
             // Moss Mother has CallVanilla -1, so no call is shown for it even if a value is
             // present.

@@ -56,7 +56,7 @@ namespace Encore
             {
                 // The patches read chance[0] to chance[3], so a supplied array must have at least
                 // 4 entries. -1 means "leave as is".
-                chance = new int[4];
+                chance = new int[SummonData.ChanceSlots];
                 for (int i = 0; i < chance.Length; i++) chance[i] = -1;
             }
             found = 0;
@@ -525,7 +525,7 @@ namespace Encore
             foreach (FsmInt l in caps)
             {
                 if (l != null)
-                    l.Value = 99;
+                    l.Value = AttackMath.Unlimited;
             }
         }
 
