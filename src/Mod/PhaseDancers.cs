@@ -101,8 +101,8 @@ internal static class PhaseDancers {
 			Transform d = f.transform.Find(plan.Dancer);
 			if (d == null) continue;
 			PlayMakerFSM df = null;
-			foreach (PlayMakerFSM d2 in d.GetComponents<PlayMakerFSM>())
-				if (d2.FsmName == plan.Fsm) df = d2;
+			foreach (PlayMakerFSM fsm in d.GetComponents<PlayMakerFSM>())
+				if (fsm.FsmName == plan.Fsm) df = fsm;
 			if (df == null) continue;
 			control = f; dancer = df;
 			return true;
@@ -128,11 +128,11 @@ internal static class PhaseDancers {
 					muted++;
 				}
 			}
-			FsmStateAction[] marked2 = new FsmStateAction[acts.Length + 1];
+			FsmStateAction[] withMark = new FsmStateAction[acts.Length + 1];
 			// The Mark goes first, so Entered runs before the state's own actions.
-			marked2[0] = new Mark { No = k };
-			Array.Copy(acts, 0, marked2, 1, acts.Length);
-			st.Actions = marked2;
+			withMark[0] = new Mark { No = k };
+			Array.Copy(acts, 0, withMark, 1, acts.Length);
+			st.Actions = withMark;
 			marked++;
 		}
 		if (marked < phase) Plugin.Log.LogWarning("Босс " + boss + ": у главного FSM нашлись не все состояния «" + plan.StartPrefix + "k» (" + marked + " из " + phase + ").");
