@@ -22,7 +22,7 @@ namespace Encore
         private const float CheckEvery = 0.1f;
         private const int LogLimit = 6;
 
-        private static int percent = 100;
+        private static int percent = SpeedMath.Normal;
         private static float factor = 1f;
         private static bool failed;
 

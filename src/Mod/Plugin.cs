@@ -100,9 +100,9 @@ namespace Encore
 
             hitless = Config.Bind("Mode", "Hitless", false, "Режим «без урона»: получил удар — сегмент начинается заново. Hitless mode: any hit restarts the segment.");
             restartOnDeath = Config.Bind("Mode", "RestartOnDeath", false, "Перезапускать сегмент после смерти Хорнет и без режима «без урона» (удары тогда не мешают). Restart the segment after Hornet dies, even without hitless mode (hits do not restart).");
-            gameSpeed = Config.Bind("Mode", "GameSpeed", 100,
+            gameSpeed = Config.Bind("Mode", "GameSpeed", SpeedMath.Normal,
                 new ConfigDescription("Скорость игры в процентах, во всей игре (100 — как в игре), действует сразу. Выше 100 — челлендж (бой в Encore идёт в статистику со своей строкой), ниже 100 — тренировка (в статистику не идёт). Если поменять посреди попытки сегмента, остаток этой попытки в статистику не идёт. Game speed in percent, whole game (100 = vanilla), applies at once. Above 100 is a challenge (counted in the Encore stats, own row), below 100 is practice (not counted). Changed in the middle of a segment attempt, the rest of that attempt is not counted.",
-                    new AcceptableValueRange<int>(25, 300)));
+                    new AcceptableValueRange<int>(SpeedMath.Min, SpeedMath.Max)));
             skipAnim = Config.Bind("Mode", "SkipPhaseAnimations", true, "Пропускать рёвы и уходы босса при смене фаз до выбранной (вкладка «Боссы»). Skip the roars and exits of the phase changes up to the chosen phase.");
             kickPhase = Config.Bind("Mode", "KickPhaseChange", true, "Когда босс заперт в фазе, самим запускать проверку смены фазы, не дожидаясь первого удара (Seth и др.). Start the phase check without waiting for the first hit.");
             logFrameLoad = Config.Bind("General", "LogFrameLoad", false, "Раз в 30 с писать в лог, сколько времени мод тратит за кадр. Log the mod's per-frame cost every 30 s.");
@@ -231,7 +231,7 @@ namespace Encore
 
         // При GameSpeed.Broken скорость считается за 100 %.
         // When GameSpeed.Broken, the speed counts as 100 %.
-        internal static int EffectiveSpeed => GameSpeed.Broken ? 100 : SpeedPercent;
+        internal static int EffectiveSpeed => GameSpeed.Broken ? SpeedMath.Normal : SpeedPercent;
 
         internal static int SpeedPercent
         {

@@ -45,7 +45,7 @@ namespace Encore
         private static int hudAttempt;
         private static bool hudRu;
         private static int hudMode;
-        private static int speedAt = 100;      // скорость на время этого боя
+        private static int speedAt = SpeedMath.Normal;      // скорость на время этого боя
         private static string buildAt = "";      // учтённая сборка на время этого боя
 
         internal static bool Active
@@ -477,7 +477,7 @@ namespace Encore
             run = null;
             hudLine = null;
             restartAt = 0f;
-            speedAt = 100;
+            speedAt = SpeedMath.Normal;
             buildAt = "";
             // Returns the game speed to the plugin setting once the segment ends.
             GameSpeed.Set(Plugin.SpeedPercent);
