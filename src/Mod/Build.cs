@@ -219,11 +219,11 @@ namespace Encore
         {
             switch (gear)
             {
-                case 0: return L.T("Игла (уровень)", "Needle (level)");
-                case 1: return L.T("Маски", "Masks");
-                case 2: return L.T("Катушка шёлка", "Silk spool");
-                case 3: return L.T("Сердца шёлка", "Silk hearts");
-                case 4: return L.T("Сумка для инструментов", "Tool pouch");
+                case BuildMath.GearNeedle: return L.T("Игла (уровень)", "Needle (level)");
+                case BuildMath.GearMasks: return L.T("Маски", "Masks");
+                case BuildMath.GearSilk: return L.T("Катушка шёлка", "Silk spool");
+                case BuildMath.GearRegen: return L.T("Сердца шёлка", "Silk hearts");
+                case BuildMath.GearPouch: return L.T("Сумка для инструментов", "Tool pouch");
                 default: return L.T("Набор для ремонта", "Crafting kit");
             }
         }
@@ -235,11 +235,11 @@ namespace Encore
             if (p == null) return 0;
             switch (gear)
             {
-                case 0: return p.nailUpgrades;
-                case 1: return p.maxHealth;
-                case 2: return p.silkMax;
-                case 3: return p.silkRegenMax;
-                case 4: return p.ToolPouchUpgrades;
+                case BuildMath.GearNeedle: return p.nailUpgrades;
+                case BuildMath.GearMasks: return p.maxHealth;
+                case BuildMath.GearSilk: return p.silkMax;
+                case BuildMath.GearRegen: return p.silkRegenMax;
+                case BuildMath.GearPouch: return p.ToolPouchUpgrades;
                 default: return p.ToolKitUpgrades;
             }
         }
@@ -258,7 +258,7 @@ namespace Encore
             message = "";
             // Gear indexes run from 0 to 5. The default branches in Gear() and GearName() stand
             // for 5.
-            if (gear < 0 || gear >= 6) return false;
+            if (gear < 0 || gear >= BuildMath.GearCount) return false;
             if (!CanChange(out message)) return false;
             PlayerData p = PlayerData.instance;
             int cur = Gear(gear);
@@ -269,16 +269,16 @@ namespace Encore
             {
                 switch (gear)
                 {
-                    case 0: p.nailUpgrades = next; break;
-                    case 1:
+                    case BuildMath.GearNeedle: p.nailUpgrades = next; break;
+                    case BuildMath.GearMasks:
                         // TrySetHeroHealth is a coroutine; a second step started
                         // before it finished would fight the first.
                         if (BindingsMenu.isHealthIncreasing) { message = L.T("Маски ещё меняются — подожди секунду.", "The masks are still changing — wait a second."); return false; }
                         SetMasks(next);
                         break;
-                    case 2: p.silkMax = next; break;
-                    case 3: p.silkRegenMax = next; break;
-                    case 4: p.ToolPouchUpgrades = next; break;
+                    case BuildMath.GearSilk: p.silkMax = next; break;
+                    case BuildMath.GearRegen: p.silkRegenMax = next; break;
+                    case BuildMath.GearPouch: p.ToolPouchUpgrades = next; break;
                     default: p.ToolKitUpgrades = next; break;
                 }
                 Persist();
