@@ -286,12 +286,12 @@ namespace Encore
                     string blocked;
                     bool ok;
                     // Indexes 0 to 3 toggle one binding each; index 4 is the all-or-none key.
-                    if (i < 4) ok = Build.ToggleBinding(i, out blocked);
+                    if (i < BuildMath.Bindings) ok = Build.ToggleBinding(i, out blocked);
                     else
                     {
                         bool anyOn = false;
                         // If even one binding is on, the key turns all of them off.
-                        for (int j = 0; j < 4; j++) anyOn |= Build.Binding(j);
+                        for (int j = 0; j < BuildMath.Bindings; j++) anyOn |= Build.Binding(j);
                         ok = Build.SetAllBindings(!anyOn, out blocked);
                     }
                     // A refused change stays on screen longer; a null message sets toastText to

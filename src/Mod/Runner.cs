@@ -577,8 +577,8 @@ namespace Encore
                   + BuildMath.Suffix(buildAt);
             // Mode 2 shows only the attempt, mode 1 shows hits and attempt, and any other mode
             // shows hits only.
-            string state = mode == 2 ? L.T("без урона · попытка ", "hitless · attempt ") + attempt.ToString()
-                : mode == 1 ? L.T("ударов: ", "hits: ") + hits.ToString()
+            string state = mode == RestartMode.Hitless ? L.T("без урона · попытка ", "hitless · attempt ") + attempt.ToString()
+                : mode == RestartMode.OnDeath ? L.T("ударов: ", "hits: ") + hits.ToString()
                   + L.T(" · попытка ", " · attempt ") + attempt.ToString()
                 : L.T("ударов: ", "hits: ") + hits.ToString();
             hudLine = presetName + " · " + done.ToString() + "/" + total.ToString()
