@@ -348,7 +348,7 @@ namespace Encore
             Data.RandomPool = Pool.Normalize(Data.RandomPool);
             Data.RandomSeed = Data.RandomSeed ?? "";
             // The seed is capped at 24 characters.
-            if (Data.RandomSeed.Length > 24) Data.RandomSeed = Data.RandomSeed.Substring(0, 24);
+            if (Data.RandomSeed.Length > Seed.MaxLength) Data.RandomSeed = Data.RandomSeed.Substring(0, Seed.MaxLength);
             foreach (Preset p in Data.Presets)
                 foreach (Entry e in p.Entries)
                 {
