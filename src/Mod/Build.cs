@@ -773,12 +773,12 @@ namespace Encore
             // which no mask can equal, so the first call always computes.
             if (mask == cachedMask && string.Equals(off, cachedOff, StringComparison.Ordinal)) return cachedVariant;
 
-            bool[] keys = new bool[Build.BindingKeys.Length];
+            bool[] bindings = new bool[Build.BindingKeys.Length];
             // The mask is unpacked back into one bool per binding, in BindingKeys order.
-            for (int i = 0; i < keys.Length; i++) keys[i] = (mask & (1 << i)) != 0;
+            for (int i = 0; i < bindings.Length; i++) bindings[i] = (mask & (1 << i)) != 0;
             cachedMask = mask;
             cachedOff = off;
-            cachedVariant = BuildMath.Variant(keys, off);
+            cachedVariant = BuildMath.Variant(bindings, off);
             return cachedVariant;
         }
 

@@ -283,20 +283,20 @@ namespace Encore
 
                 if (bindKeys[i].Value.IsDown())
                 {
-                    string blocked;
+                    string message;
                     bool ok;
                     // Indexes 0 to 3 toggle one binding each; index 4 is the all-or-none key.
-                    if (i < BuildMath.Bindings) ok = Build.ToggleBinding(i, out blocked);
+                    if (i < BuildMath.Bindings) ok = Build.ToggleBinding(i, out message);
                     else
                     {
                         bool anyOn = false;
                         // If even one binding is on, the key turns all of them off.
                         for (int j = 0; j < BuildMath.Bindings; j++) anyOn |= Build.Binding(j);
-                        ok = Build.SetAllBindings(!anyOn, out blocked);
+                        ok = Build.SetAllBindings(!anyOn, out message);
                     }
                     // A refused change stays on screen longer; a null message sets toastText to
                     // null, so nothing is shown.
-                    Toast(blocked, ok ? 2.5f : 4f);
+                    Toast(message, ok ? 2.5f : 4f);
                 }
             }
         }

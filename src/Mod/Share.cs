@@ -165,9 +165,9 @@ namespace Encore
             // At least the name line and the hidden line.
             if (lines.Length < 2) { error = Broken(); return false; }
             // Only an exact "H" marks the preset hidden.
-            var presetLine = new Preset { Name = lines[0].Trim(), Hidden = lines[1] == "H" };
-            if (presetLine.Name.Length > NameMax)
-                presetLine.Name = presetLine.Name.Substring(0, NameMax);
+            var parsed = new Preset { Name = lines[0].Trim(), Hidden = lines[1] == "H" };
+            if (parsed.Name.Length > NameMax)
+                parsed.Name = parsed.Name.Substring(0, NameMax);
 
             for (int i = 2; i < lines.Length; i++)
             {
@@ -232,7 +232,7 @@ namespace Encore
                     for (int c = ChanceLen; c < AttackLen; c++)
                     { int d = line[c] - '0'; if (d < 0 || d > 9) { error = Broken(); return false; } attacks = attacks * 10 + d; }
                 // Lines past EntriesMax are ignored without being checked.
-                if (presetLine.Entries.Count >= EntriesMax) break;
+                if (parsed.Entries.Count >= EntriesMax) break;
                 var entry = new Entry { Boss = line.Substring(minLength), Difficulty = Tokens.Difficulties[tier] };
                 // Each value goes through the boss's own normalization.
                 if (PhaseLock.Supports(entry.Boss)) { entry.Phase = PhaseLock.Normalize(entry.Boss, phase); entry.Full = full; }
@@ -256,15 +256,15 @@ namespace Encore
                 AttackData.Normalize(entry);
                 // Immortality is dropped for bosses that can't take it.
                 entry.Imm = imm && PhaseLock.ImmortalCapable(entry.Boss);
-                presetLine.Entries.Add(entry);
+                parsed.Entries.Add(entry);
             }
             // A string made only of skipped lines has no bosses and gets its own message.
-            if (presetLine.BossCount == 0)
+            if (parsed.BossCount == 0)
             {
                 error = L.T("В строке нет ни одного босса", "The string has no bosses");
                 return false;
             }
-            preset = presetLine;
+            preset = parsed;
             return true;
         }
 
