@@ -680,8 +680,7 @@ namespace Encore
             List<ToolItem> ret = new List<ToolItem>();
             try
             {
-                IEnumerable<ToolItem> all = ToolItemManager.GetUnlockedTools();
-                foreach (ToolItem t in all)
+                foreach (ToolItem t in ToolItemManager.GetUnlockedTools())
                     if (t != null && t.Type == type) ret.Add(t);
             }
             catch (Exception e) { Plugin.Caught("Build/ToolsOf", e); }
