@@ -53,8 +53,8 @@ namespace Encore
                 // Each round reshuffles the previous round's order, not the pool, so every round
                 // depends on all before it.
                 Shuffle(shuffled, rng);
-                // NO_CONSECUTIVE: в начале перетасованного не должно быть «паровоза».
-                // NO_CONSECUTIVE: the shuffled run mustn't open with a back-to-back pair.
+                // В начале перетасованного не должно быть «паровоза».
+                // The shuffled run mustn't open with a back-to-back pair.
                 if (order.Count > 0 && shuffled.Count > 1 && shuffled[0] == order[order.Count - 1])
                 {
                     string t = shuffled[0]; shuffled[0] = shuffled[1]; shuffled[1] = t;
